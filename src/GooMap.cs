@@ -2,7 +2,8 @@
  * Turns a cleaning zone's goo coverage into an 84-pixel square sprite. Sample probes the zone on a
  * 28 by 28 grid rotated with the zone's box and marks each cell as goo or clear. It then paints
  * goo cells white with dark edges into a pixel buffer and uploads that to one texture and sprite,
- * made on the first call and reused after.
+ * made on the first call and reused after. Update samples again every RefreshSeconds, at once for
+ * a new zone, and gives up for good after a failure.
  */
 using SpellBrigadeMinimap.Core;
 using UnityEngine;
@@ -38,6 +39,27 @@ sealed class GooMap
     /// dark edge there. Pixel (5, 7) reads cell (1, 2).
     /// </summary>
     bool Goo(int x, int y) => x >= 0 && y >= 0 && x < Size && y < Size && goo[x / Scale, y / Scale];
+
+    /// <summary>
+    /// Keeps Sprite showing the goo of this zone, sampled again every RefreshSeconds, and at once
+    /// for a new zone. False without a zone, and for good after a failure, so the caller keeps its
+    /// plain fill.
+    /// </summary>
+    public bool Update(CleanObjectiveZone zone, in ObjectiveZone box, float now)
+    {
+        if (broken || zone == null) return false;
+        if (zone.Pointer == lastZone && now < nextRefresh) return true;
+        lastZone = zone.Pointer;
+        nextRefresh = now + RefreshSeconds;
+        try { Sample(zone, in box); }
+        catch (System.Exception ex)
+        {
+            broken = true;
+            LogOnce.Error("drawing the goo (zones keep their plain fill)", ex);
+            return false;
+        }
+        return true;
+    }
 
     // Tests each cell's centre, turned with the zone, then draws the cells that hold goo.
     void Sample(CleanObjectiveZone zone, in ObjectiveZone box)

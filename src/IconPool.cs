@@ -32,12 +32,12 @@ internal sealed class IconPool
         used = 0;
     }
 
-    public void Place(Sprite sprite, Color color, Vector2 position, float size, float rotation)
+    public void Place(Sprite sprite, Color color, Vector2 position, float size, float rotation = 0f)
     {
         Place(sprite, color, position, new Vector2(size, size), rotation);
     }
 
-    public void Place(Sprite sprite, Color color, Vector2 position, Vector2 size, float rotation)
+    public void Place(Sprite sprite, Color color, Vector2 position, Vector2 size, float rotation = 0f)
     {
         Image image;
         if (used < images.Count)

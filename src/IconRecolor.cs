@@ -35,7 +35,7 @@ internal static class IconRecolor
     private static readonly Dictionary<nint, Sprite> white = new();
     private static readonly Dictionary<nint, Sprite> statue = new();
 
-    public static Sprite White(Sprite icon, Transform forWhat)
+    public static Sprite White(Sprite icon, Transform forWhat = null)
     {
         if (icon == null || broken)
         {

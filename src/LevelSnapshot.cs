@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.VFX;
+using Tornado = Al.Fire.Tornado;
 
 namespace SpellBrigadeMinimap;
 

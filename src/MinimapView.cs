@@ -571,7 +571,7 @@ internal sealed class MinimapView
         {
             foreach (var c in s.RitualCircles)
             {
-                // Idle circles, and circles of an unknown kind when undiscovered objectives are
+                // Empty circles, and circles of an unknown kind when undiscovered objectives are
                 // hidden, draw no ring.
                 if (!GlyphRevealed(in c, discovery)) continue;
 
@@ -1389,12 +1389,12 @@ internal sealed class MinimapView
         return warn;
     }
 
-    /// <summary>A glyph shows once it is no longer idle, and only when its kind is known if that is required.</summary>
+    /// <summary>A glyph shows once it is switched on, and only when its kind is known if that is required.</summary>
     private bool GlyphRevealed(in RitualCircleDot c, ObjectiveDiscovery discovery)
     {
-        // An idle circle is never revealed; otherwise a circle is revealed when undiscovered
-        // objectives are shown or its kind key is known.
-        return c.State != GlyphState.Idle
+        // An empty (switched-off) circle is never revealed; otherwise a circle is revealed when
+        // undiscovered objectives are shown or its kind key is known.
+        return c.State != GlyphState.Inactive
             && (!cfg.HideUndiscoveredObjectives.Value || discovery.IsKnown(c.KindKey));
     }
 
@@ -1501,9 +1501,9 @@ internal sealed class MinimapView
     };
 
     /// <summary>
-    /// Objectives and glyphs pin in any mode but Off; pieces need the Everything mode.
+    /// Objectives and glyphs pin in any mode but GameOnly; pieces need the Everything mode.
     /// </summary>
-    private bool PinObjectives => cfg.EdgePointers.Value != EdgePointerMode.Off;
+    private bool PinObjectives => cfg.EdgePointers.Value != EdgePointerMode.GameOnly;
     private bool PinPieces => cfg.EdgePointers.Value == EdgePointerMode.Everything;
 
     /// <summary>A pointer on the rim, its tip toward the target, with the icon on the way toward the centre.</summary>

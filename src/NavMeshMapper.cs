@@ -598,7 +598,7 @@ internal sealed class NavMeshMapper
         _artShown = _savedFinal = false;
 
         // Once _artFailed is set it stays until Reset, so later floods keep the flat map.
-        if (_artFailed || Mod.Settings.Style.Value != MapStyle.Art)
+        if (_artFailed || Mod.Settings.Style.Value != MapStyle.Pixelated)
         {
             return;
         }

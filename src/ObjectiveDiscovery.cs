@@ -106,7 +106,7 @@ internal sealed class ObjectiveDiscovery
         {
             // Only these three kinds are shared. p.Shown, the game's pointer, counts as found even
             // off screen.
-            bool sharable = p.Kind == PoiKind.DefenseObjective || p.Kind == PoiKind.Pickup || p.Kind == PoiKind.Health;
+            bool sharable = p.Kind == PoiKind.Objective || p.Kind == PoiKind.Pickup || p.Kind == PoiKind.Health;
             if (!sharable || p.Target == null || known.Contains(p.Key)) continue;
 
             bool seen = cam != null && OnScreen(cam, p.Target.position);

@@ -5,6 +5,7 @@
  * per-frame lists and runs one scanner per objective kind, each in its own try, and finally
  * snapshots the timers. ClaimPointer only matches pieces that Add registered during this frame's
  * Scan, so it must be called after Scan. PieceIcon and IsPointedAt read what ClaimPointer stored.
+ * IsHuntTarget marks pointed-at hunt targets the same way.
  * Reset drops all cached state and forces a lookup on the next Scan.
  */
 using System;
@@ -346,6 +347,21 @@ internal sealed class ObjectivePieces
     {
         // Reflects only ClaimPointer calls since the last Scan cleared pointedPieces.
         return pieceTarget != null && pointedPieces.Contains(pieceTarget.Pointer);
+    }
+
+    /// <summary>
+    /// True when a pointer's target is one of the hunt targets. A shown pointer marks it as
+    /// pointed at, as ClaimPointer does for pieces, so discovery finds it.
+    /// </summary>
+    public bool IsHuntTarget(Transform target, bool shown)
+    {
+        foreach (Piece h in HuntTargets)
+        {
+            if (h.Target == null || h.Target.Pointer != target.Pointer) continue;
+            if (shown) pointedPieces.Add(target.Pointer);
+            return true;
+        }
+        return false;
     }
 
     /// <summary>

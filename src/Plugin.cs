@@ -14,7 +14,7 @@ namespace SpellBrigadeMinimap;
 /// </summary>
 [BepInPlugin(Guid, Name, Version)]
 [BepInDependency("modder_one.MoreEvents", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("com.modder_two.spellbrigadetrinkets", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(TrinketsBridge.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BasePlugin
 {
     /// <summary>

@@ -18,6 +18,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Tornado = Al.Fire.Tornado;
 
 namespace SpellBrigadeMinimap
 {
@@ -1120,7 +1121,7 @@ namespace SpellBrigadeMinimap
         /// <summary>
         /// Uses scaled game time, so a paused game freezes the geyser cycle. Example with Erupt 5
         /// and Cycle 10 after going off at 100: at 103 it is Erupting, at 107 Recharging, and at
-        /// 111 Inactive, or Recharging if the flag is still up.
+        /// 111 Idle, or Recharging if the flag is still up.
         /// </summary>
         void TrackGeysers()
         {
@@ -1158,7 +1159,7 @@ namespace SpellBrigadeMinimap
 
                     var state = age < t.EruptSeconds ? GeyserState.Erupting
                               : age < t.CycleSeconds || trig ? GeyserState.Recharging
-                              : GeyserState.Inactive;
+                              : GeyserState.Idle;
                     Geysers.Add(new GeyserDot { Pos = t.Pos, State = state });
                 }
                 catch { /* destroyed between scans; the next lookup fixes the list */ }
