@@ -19,6 +19,7 @@ namespace SpellBrigadeMinimap.Core
         public int Count => keys.Count;
         public bool Contains(ulong key) => keys.Contains(key);
         public bool Add(ulong key) => keys.Add(key);
+        public bool Remove(ulong key) => keys.Remove(key);
         public void Clear() => keys.Clear();
 
         /// <summary>

@@ -6,10 +6,10 @@ namespace SpellBrigadeMinimap.Core
     /// <summary>
     /// How strong a kind of enemy is, which decides the mark it is drawn with.
     /// </summary>
-    public enum EnemyRank { Boss, MiniBoss, Heavy, Small, Big }
+    public enum EnemyRank { Small, Big, Heavy, MiniBoss, Boss }
 
     /// <summary>The outline an enemy is drawn with.</summary>
-    public enum EnemyShape { Circle, Star, Triangle, Square }
+    public enum EnemyShape { Circle, Triangle, Square, Star }
 
     /// <summary>
     /// Ranks enemies against the swarm health: the lowest health of any kind seen at least

@@ -52,6 +52,8 @@ namespace SpellBrigadeMinimap.Core
         /// </summary>
         public const float GlyphInner = 0.56f;
 
+        public static PixelBuffer Disc(int size) => Disc(size, 0.12f);
+
         /// <summary>
         /// Distance from the centre picks the band: beyond 0.5 is clear, within border of the rim
         /// is the outline, and inside is white. With border 0.1 the outline covers 0.4 &lt; d ≤
@@ -100,6 +102,7 @@ namespace SpellBrigadeMinimap.Core
         }
 
         // A pointer: a disc joined to a tail whose edges run tangent to it up to a tip, dark inside a white outline.
+        public static PixelBuffer Pointer() => Pointer(64);
         public static PixelBuffer Pointer(int size)
         {
             // The outline is the band between the full pointer and one shrunk by inset 0.075; the
@@ -135,6 +138,8 @@ namespace SpellBrigadeMinimap.Core
             return Math.Abs(x) <= halfWidth;
         }
 
+        public static PixelBuffer Diamond() => Diamond(32, 0.12f);
+
         /// <summary>
         /// Same banding as Disc but over the diamond distance |u - 0.5| + |v - 0.5|, so the outline
         /// follows the four straight edges.
@@ -151,6 +156,7 @@ namespace SpellBrigadeMinimap.Core
         }
 
         // A round bezel: a black outer ring, an inner shadow fading in from it, and a light rim along one side.
+        public static PixelBuffer Bezel() => Bezel(384);
         public static PixelBuffer Bezel(int size)
         {
             // Outside 0.5 is clear and 0.45 to 0.5 is the solid black ring; inside it, a shadow
