@@ -35,6 +35,14 @@ namespace Il2CppSystem
         public Type GetIl2CppType() => new(GetType());
     }
 
+    public class Delegate : Object
+    {
+        /// <summary>The managed delegate this one calls.</summary>
+        public System.Delegate? Managed { get; set; }
+    }
+
+    public class MulticastDelegate : Delegate { }
+
     public class Type : Object
     {
         public Type(System.Type type) => Managed = type;
@@ -80,7 +88,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         ~Il2CppStructArray() => Marshal.FreeHGlobal(Pointer);
 
-        private Span<T> Span => new((byte*)Pointer + Header, Length);
+        internal Span<T> Span => new((byte*)Pointer + Header, Length);
         public override int Length => (int)((IntPtr*)Pointer)[3];
         public override T this[int index]
         {
@@ -102,5 +110,87 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public override T this[int index] { get => items[index]; set => items[index] = value; }
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => new(items);
+    }
+}
+
+namespace Il2CppInterop.Runtime
+{
+    using Il2CppInterop.Runtime.InteropTypes;
+
+    public static class DelegateSupport
+    {
+        /// <summary>Wraps a managed delegate in an IL2CPP delegate type, which calls it back.</summary>
+        public static T? ConvertDelegate<T>(Delegate @delegate) where T : Il2CppObjectBase
+        {
+            var d = (T)(typeof(T).GetConstructor(Type.EmptyTypes) is { } ctor ? ctor.Invoke(null) : Activator.CreateInstance(typeof(T), IntPtr.Zero)!);
+            (d as Il2CppSystem.Delegate)!.Managed = @delegate;
+            return d;
+        }
+    }
+}
+
+namespace Il2CppInterop.Runtime.Attributes
+{
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Class)]
+    public sealed class HideFromIl2CppAttribute : Attribute { }
+}
+
+namespace Il2CppInterop.Runtime.Injection
+{
+    public static class ClassInjector
+    {
+        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
+    }
+}
+
+namespace Il2CppInterop.Runtime.Runtime
+{
+    public static class Il2CppObjectPool
+    {
+        public static T? Get<T>(IntPtr pointer) where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase => null;
+    }
+}
+
+namespace Il2CppSystem.Collections.Generic
+{
+    using System.Collections;
+    using System.Collections.Generic;
+
+    public class List<T> : Object, IEnumerable<T>
+    {
+        private readonly System.Collections.Generic.List<T> items = new();
+
+        public int Count => items.Count;
+        public T this[int index] { get => items[index]; set => items[index] = value; }
+        public void Add(T item) => items.Add(item);
+        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class KeyValuePair<TKey, TValue>
+    {
+        public KeyValuePair(TKey key, TValue value) { Key = key; Value = value; }
+        public TKey Key { get; }
+        public TValue Value { get; }
+    }
+
+    public class Dictionary<TKey, TValue> : Object where TKey : notnull
+    {
+        private readonly System.Collections.Generic.Dictionary<TKey, TValue> items = new();
+
+        public int Count => items.Count;
+        public TValue this[TKey key] { get => items[key]; set => items[key] = value; }
+        public bool ContainsKey(TKey key) => items.ContainsKey(key);
+        public Enumerator GetEnumerator() => new(items.GetEnumerator());
+
+        public class Enumerator
+        {
+            private System.Collections.Generic.Dictionary<TKey, TValue>.Enumerator inner;
+
+            internal Enumerator(System.Collections.Generic.Dictionary<TKey, TValue>.Enumerator inner) => this.inner = inner;
+
+            public bool MoveNext() => inner.MoveNext();
+            public KeyValuePair<TKey, TValue> Current => new(inner.Current.Key, inner.Current.Value);
+        }
     }
 }

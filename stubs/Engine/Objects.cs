@@ -64,6 +64,12 @@ namespace UnityEngine
             new Il2CppReferenceArray<T>(Object.Live.OfType<T>().ToArray());
     }
 
+    public class ScriptableObject : Object
+    {
+        public ScriptableObject() { }
+        public ScriptableObject(IntPtr pointer) : base(pointer) { }
+    }
+
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new();
@@ -80,6 +86,7 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
         internal override bool InScene => activeInHierarchy;
@@ -199,7 +206,7 @@ namespace UnityEngine
         public Transform(IntPtr pointer) : base(pointer) { }
 
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public virtual Quaternion localRotation { get; set; } = Quaternion.identity;
         public virtual Vector3 localScale { get => localScl; set => localScl = value; }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
