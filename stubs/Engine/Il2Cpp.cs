@@ -20,8 +20,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
             Pointer = pointer != IntPtr.Zero ? pointer : (IntPtr)Interlocked.Add(ref next, 16);
 
         public T? TryCast<T>() where T : Il2CppObjectBase => this as T;
-
-        public T Cast<T>() where T : Il2CppObjectBase => (T)this;
     }
 }
 
@@ -163,6 +161,7 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => items.Count;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Add(T item) => items.Add(item);
+        public bool Remove(T item) => items.Remove(item);
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -181,6 +180,7 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => items.Count;
         public TValue this[TKey key] { get => items[key]; set => items[key] = value; }
         public bool ContainsKey(TKey key) => items.ContainsKey(key);
+        public bool Remove(TKey key) => items.Remove(key);
         public Enumerator GetEnumerator() => new(items.GetEnumerator());
 
         public class Enumerator

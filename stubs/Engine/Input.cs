@@ -48,8 +48,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        public KeyControl(Key key) : base(key) => keyCode = key;
-        public Key keyCode { get; }
+        public KeyControl(Key key) : base(key) { }
     }
 }
 

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public static float time { get; set; }
         public static float unscaledTime { get; set; }
-        public static float deltaTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
     }
 

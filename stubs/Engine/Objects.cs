@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -87,7 +88,7 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => active;
+        public Scene scene { get; set; } = new() { handle = 1 };
         public bool activeInHierarchy => active && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
         internal override bool InScene => activeInHierarchy;
 
@@ -113,12 +114,15 @@ namespace UnityEngine
         }
 
         public T? GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
+        public Il2CppArrayBase<T> GetComponents<T>() where T : class => new Il2CppReferenceArray<T>(components.OfType<T>().ToArray());
         public T? GetComponentInChildren<T>(bool includeInactive = false) where T : class =>
-            GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+            transform.GetComponentInChildren<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) where T : class =>
             transform.GetComponentsInChildren<T>(includeInactive);
         public T? GetComponentInParent<T>(bool includeInactive = false) where T : class =>
             transform.GetComponentInParent<T>(includeInactive);
+        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive = false) where T : class =>
+            transform.GetComponentsInParent<T>(includeInactive);
 
         internal override void OnDestroy()
         {
@@ -211,8 +215,6 @@ namespace UnityEngine
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Transform? parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {
@@ -257,12 +259,6 @@ namespace UnityEngine
             rotation = rot;
             Vector3 ps = newParent?.lossyScale ?? Vector3.one;
             localScale = new(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
-        }
-
-        public void SetAsLastSibling()
-        {
-            parentT?.children.Remove(this);
-            parentT?.children.Add(this);
         }
 
         internal void TakeOver(Transform old)

@@ -47,8 +47,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public static class Physics
@@ -83,7 +81,7 @@ namespace UnityEngine
                 }
                 if (enter > exit) continue;
                 best = enter;
-                hitInfo = new RaycastHit { collider = c, point = origin + d * enter, distance = enter };
+                hitInfo = new RaycastHit { collider = c };
             }
             return hitInfo.collider is not null;
         }
@@ -95,7 +93,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; internal set; }
-        public float distance { get; internal set; }
         public bool hit { get; internal set; }
     }
 
@@ -117,7 +114,7 @@ namespace UnityEngine.AI
                 float dist = Vector3.Distance(p, sourcePosition);
                 if (dist > best) continue;
                 best = dist;
-                hit = new NavMeshHit { position = p, distance = dist, hit = true };
+                hit = new NavMeshHit { position = p, hit = true };
             }
             return hit.hit;
         }

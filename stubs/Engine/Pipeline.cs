@@ -81,8 +81,23 @@ namespace UnityEngine.VFX
 
 namespace UnityEngine.SceneManagement
 {
+    /// <summary>Every GameObject starts in the one loaded scene; the host sets default for an asset.</summary>
     public struct Scene
     {
-        public string name { get; set; }
+        internal int handle;
+        public bool IsValid() => handle != 0;
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>Holds bool parameters by hash; the host sets them with SetBool.</summary>
+    public class Animator : Behaviour
+    {
+        private readonly System.Collections.Generic.Dictionary<int, bool> bools = new();
+
+        public static int StringToHash(string name) => name.GetHashCode();
+        public bool GetBool(int id) => bools.TryGetValue(id, out bool b) && b;
+        public void SetBool(int id, bool value) => bools[id] = value;
     }
 }

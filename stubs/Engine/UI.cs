@@ -81,7 +81,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture? texture { get; set; }
-        public Rect uvRect { get; set; } = new(0f, 0f, 1f, 1f);
     }
 
     public class Mask : MonoBehaviour
