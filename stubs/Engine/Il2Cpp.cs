@@ -70,21 +70,19 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>Native memory as IL2CPP lays out an array: four pointer-sized header words
-    /// (class, monitor, bounds, length), then the elements.</summary>
+    /// <summary>Unmoving memory laid out as IL2CPP lays out an array: four pointer-sized header
+    /// words (class, monitor, bounds, length), then the elements. It lives as long as this object.</summary>
     public unsafe class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
         private static readonly int Header = 4 * IntPtr.Size;
+        private readonly byte[] memory;
 
-        public Il2CppStructArray(long length) : base(Marshal.AllocHGlobal(Header + (int)length * sizeof(T)))
-        {
-            new Span<byte>((void*)Pointer, Header + (int)length * sizeof(T)).Clear();
+        public Il2CppStructArray(long length) : this(GC.AllocateArray<byte>(Header + (int)length * sizeof(T), pinned: true)) =>
             ((IntPtr*)Pointer)[3] = (IntPtr)length;
-        }
+
+        private Il2CppStructArray(byte[] memory) : base(Marshal.UnsafeAddrOfPinnedArrayElement(memory, 0)) => this.memory = memory;
 
         public Il2CppStructArray(T[] items) : this(items.Length) => items.CopyTo(Span);
-
-        ~Il2CppStructArray() => Marshal.FreeHGlobal(Pointer);
 
         internal Span<T> Span => new((byte*)Pointer + Header, Length);
         public override int Length => (int)((IntPtr*)Pointer)[3];
@@ -102,12 +100,9 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private readonly T[] items;
 
         public Il2CppReferenceArray(T[] items) : base(IntPtr.Zero) => this.items = items;
-        public Il2CppReferenceArray(long length) : this(new T[length]) { }
 
         public override int Length => items.Length;
         public override T this[int index] { get => items[index]; set => items[index] = value; }
-
-        public static implicit operator Il2CppReferenceArray<T>(T[] items) => new(items);
     }
 }
 

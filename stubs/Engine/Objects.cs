@@ -40,8 +40,8 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        /// <summary>Scene objects count while their GameObject is active in the hierarchy.</summary>
-        internal virtual bool InScene => true;
+        /// <summary>Whether FindObjectsOfType sees it: scene objects whose GameObject is active, no assets.</summary>
+        internal virtual bool InScene => false;
 
         public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object =>
             new Il2CppReferenceArray<T>(Live.OfType<T>().Where(o => o.InScene).ToArray());
@@ -90,7 +90,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public Scene scene { get; set; } = new() { handle = 1 };
         public bool activeInHierarchy => active && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
-        internal override bool InScene => activeInHierarchy;
+        internal override bool InScene => activeInHierarchy && scene.IsValid();
 
         public void SetActive(bool value) => active = value;
 
@@ -109,7 +109,8 @@ namespace UnityEngine
                 components[0] = t;
             }
             else components.Add(c);
-            if (c.NeedsRect && transform is not RectTransform) AddComponent(typeof(RectTransform));
+            foreach (Type required in c.Requires)
+                if (!components.Any(required.IsInstanceOfType)) AddComponent(required);
             return c;
         }
 
@@ -143,10 +144,11 @@ namespace UnityEngine
         public GameObject gameObject => go!;
         public Transform transform => go!.transform;
         public override string name { get => go?.name ?? ""; set { if (go is not null) go.name = value; } }
-        internal override bool InScene => go is not null && go.activeInHierarchy;
+        internal override bool InScene => go is not null && go.InScene;
 
-        /// <summary>UI components turn their GameObject's Transform into a RectTransform.</summary>
-        internal virtual bool NeedsRect => false;
+        /// <summary>Components added with this one, as Unity's RequireComponent does; a RectTransform
+        /// replaces the plain Transform.</summary>
+        internal virtual Type[] Requires => Type.EmptyTypes;
 
         internal void Detach() => base.OnDestroy();
 

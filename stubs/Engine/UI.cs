@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         private float ownScale = 1f;
 
-        internal override bool NeedsRect => true;
+        internal override Type[] Requires => new[] { typeof(RectTransform) };
 
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
@@ -62,13 +62,13 @@ namespace UnityEngine.UI
 
     public abstract class Graphic : MonoBehaviour
     {
-        internal override bool NeedsRect => true;
+        internal override Type[] Requires => new[] { typeof(RectTransform), typeof(CanvasRenderer) };
 
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => (RectTransform)transform;
         public Canvas? canvas => GetComponentInParent<Canvas>(true);
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>()!;
     }
 
     public abstract class MaskableGraphic : Graphic { }
@@ -85,12 +85,12 @@ namespace UnityEngine.UI
 
     public class Mask : MonoBehaviour
     {
-        internal override bool NeedsRect => true;
+        internal override Type[] Requires => new[] { typeof(RectTransform) };
         public bool showMaskGraphic { get; set; } = true;
     }
 
     public class RectMask2D : MonoBehaviour
     {
-        internal override bool NeedsRect => true;
+        internal override Type[] Requires => new[] { typeof(RectTransform) };
     }
 }
