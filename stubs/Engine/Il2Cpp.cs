@@ -1,7 +1,7 @@
 /*
  * Stand-in for the IL2CPP interop layer (Il2CppInterop.Runtime) and the IL2CPP copy of the base
  * class library (Il2CppSystem). Objects here are managed: Pointer is a fake address, unique and
- * stable per object; struct arrays alone hold real native memory laid out like an IL2CPP array.
+ * stable per object; struct arrays alone point at real memory, laid out like an IL2CPP array.
  */
 using System;
 using System.Threading;
@@ -32,14 +32,6 @@ namespace Il2CppSystem
 
         public Type GetIl2CppType() => new(GetType());
     }
-
-    public class Delegate : Object
-    {
-        /// <summary>The managed delegate this one calls.</summary>
-        public System.Delegate? Managed { get; set; }
-    }
-
-    public class MulticastDelegate : Delegate { }
 
     public class Type : Object
     {
@@ -108,17 +100,11 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
 namespace Il2CppInterop.Runtime
 {
-    using Il2CppInterop.Runtime.InteropTypes;
-
     public static class DelegateSupport
     {
-        /// <summary>Wraps a managed delegate in an IL2CPP delegate type, which calls it back.</summary>
-        public static T? ConvertDelegate<T>(Delegate @delegate) where T : Il2CppObjectBase
-        {
-            var d = (T)(typeof(T).GetConstructor(Type.EmptyTypes) is { } ctor ? ctor.Invoke(null) : Activator.CreateInstance(typeof(T), IntPtr.Zero)!);
-            (d as Il2CppSystem.Delegate)!.Managed = @delegate;
-            return d;
-        }
+        /// <summary>IL2CPP delegate types stand in as managed ones, so the same method is rebound to T.</summary>
+        public static T? ConvertDelegate<T>(Delegate @delegate) where T : Delegate =>
+            (T)@delegate.Method.CreateDelegate(typeof(T), @delegate.Target);
     }
 }
 
@@ -138,10 +124,8 @@ namespace Il2CppInterop.Runtime.Injection
 
 namespace Il2CppInterop.Runtime.Runtime
 {
-    public static class Il2CppObjectPool
-    {
-        public static T? Get<T>(IntPtr pointer) where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase => null;
-    }
+    /// <summary>Only here so the namespace the plug-in opens exists; nothing in it is called.</summary>
+    public static class Il2CppObjectPool { }
 }
 
 namespace Il2CppSystem.Collections.Generic
