@@ -33,6 +33,14 @@ namespace Il2CppSystem
         public Type GetIl2CppType() => new(GetType());
     }
 
+    public class Delegate : Object
+    {
+        /// <summary>The managed delegate this one calls.</summary>
+        public System.Delegate? Managed { get; set; }
+    }
+
+    public class MulticastDelegate : Delegate { }
+
     public class Type : Object
     {
         public Type(System.Type type) => Managed = type;
@@ -102,9 +110,9 @@ namespace Il2CppInterop.Runtime
 {
     public static class DelegateSupport
     {
-        /// <summary>IL2CPP delegate types stand in as managed ones, so the same method is rebound to T.</summary>
-        public static T? ConvertDelegate<T>(Delegate @delegate) where T : Delegate =>
-            (T)@delegate.Method.CreateDelegate(typeof(T), @delegate.Target);
+        /// <summary>Wraps a managed delegate in an IL2CPP delegate type, whose Invoke calls Managed.</summary>
+        public static T? ConvertDelegate<T>(Delegate @delegate) where T : Il2CppSystem.Delegate, new() =>
+            new T { Managed = @delegate };
     }
 }
 

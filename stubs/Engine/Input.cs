@@ -54,5 +54,6 @@ namespace UnityEngine.InputSystem.Controls
 
 namespace UnityEngine.InputSystem.LowLevel
 {
+    /// <summary>Only here so the namespace the plug-in opens exists; nothing in it is used.</summary>
     public enum KeyboardStateFlags { }
 }

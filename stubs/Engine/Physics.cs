@@ -9,7 +9,7 @@ using UnityEngine.AI;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public class Rigidbody : Component { }
 

@@ -7,9 +7,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516 }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
+    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextOverflowModes { Overflow }
 
     public class TMP_FontAsset : ScriptableObject { }
 

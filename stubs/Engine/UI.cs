@@ -52,7 +52,7 @@ namespace UnityEngine.UI
 {
     public sealed class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
