@@ -1,9 +1,7 @@
 /*
- * Stand-in for the render pipeline's post-processing volumes, camera data, effect renderers and
- * scenes: plain holders of what the plug-in reads and switches.
+ * Stand-in for the render pipeline's post-processing volumes, camera data, effect renderers,
+ * animators and scenes: plain holders of what the plug-in reads and switches.
  */
-using System;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
@@ -24,6 +22,16 @@ namespace UnityEngine
     public class LineRenderer : Renderer { }
     public class TrailRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
+
+    /// <summary>Holds bool parameters by hash; the host sets them with SetBool.</summary>
+    public class Animator : Behaviour
+    {
+        private readonly System.Collections.Generic.Dictionary<int, bool> bools = new();
+
+        public static int StringToHash(string name) => name.GetHashCode();
+        public bool GetBool(int id) => bools.TryGetValue(id, out bool b) && b;
+        public void SetBool(int id, bool value) => bools[id] = value;
+    }
 }
 
 namespace UnityEngine.Rendering
@@ -86,18 +94,5 @@ namespace UnityEngine.SceneManagement
     {
         internal int handle;
         public bool IsValid() => handle != 0;
-    }
-}
-
-namespace UnityEngine
-{
-    /// <summary>Holds bool parameters by hash; the host sets them with SetBool.</summary>
-    public class Animator : Behaviour
-    {
-        private readonly System.Collections.Generic.Dictionary<int, bool> bools = new();
-
-        public static int StringToHash(string name) => name.GetHashCode();
-        public bool GetBool(int id) => bools.TryGetValue(id, out bool b) && b;
-        public void SetBool(int id, bool value) => bools[id] = value;
     }
 }
