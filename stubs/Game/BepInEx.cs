@@ -37,14 +37,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -56,7 +49,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; } = null!;
         public object? Instance { get; internal set; }
     }
 }
@@ -148,7 +140,7 @@ namespace BepInEx.Configuration
             current = Clamped(defaultValue);
         }
 
-        /// <summary>Kept inside the description's acceptable values; a change saves the file when SaveOnConfigSet.</summary>
+        /// <summary>Kept inside the description's acceptable values; a change saves the file.</summary>
         public T Value
         {
             get => current;
@@ -157,7 +149,7 @@ namespace BepInEx.Configuration
                 var v = Clamped(value);
                 if (EqualityComparer<T>.Default.Equals(v, current)) return;
                 current = v;
-                if (file.SaveOnConfigSet) file.Save();
+                file.Save();
             }
         }
 
@@ -182,18 +174,15 @@ namespace BepInEx.Configuration
     {
         private readonly List<ConfigEntryBase> entries = new();
         private readonly Dictionary<(string Section, string Key), string> orphans = new();
-        private readonly BepInPlugin? owner;
+        private readonly BepInPlugin owner;
+        private readonly string path;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin? ownerMetadata = null)
+        internal ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
-            ConfigFilePath = configPath;
+            path = configPath;
             owner = ownerMetadata;
             if (File.Exists(configPath)) Reload();
-            else if (saveOnInit) Save();
         }
-
-        public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -208,14 +197,14 @@ namespace BepInEx.Configuration
                 catch (Exception) { Console.WriteLine($"[Warning:    Config] {key} = {text} is not a {typeof(T).Name}; using the default."); }
             }
             entries.Add(entry);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
         private void Reload()
         {
             var section = "";
-            foreach (var raw in File.ReadAllLines(ConfigFilePath))
+            foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
@@ -225,11 +214,11 @@ namespace BepInEx.Configuration
             }
         }
 
-        public void Save()
+        /// <summary>BepInEx saves on every bind and every change of a value (SaveOnConfigSet).</summary>
+        internal void Save()
         {
             var sb = new StringBuilder();
-            if (owner != null)
-                sb.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n\n");
+            sb.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n\n");
             var sections = entries.Select(e => e.Section).Concat(orphans.Keys.Select(k => k.Section)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (var section in sections)
             {
@@ -247,8 +236,8 @@ namespace BepInEx.Configuration
                     sb.Append($"\n{o.Key.Key} = {o.Value}\n");
                 sb.Append('\n');
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath))!);
-            File.WriteAllText(ConfigFilePath, sb.ToString());
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            File.WriteAllText(path, sb.ToString());
         }
 
         /// <summary>BepInEx's text for a value: lower-case booleans, invariant numbers, enums by name.</summary>
@@ -277,8 +266,8 @@ namespace BepInEx.Unity.IL2CPP
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))!;
             Log = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
-            IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo { Metadata = meta, Instance = this };
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), meta);
+            IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo { Instance = this };
         }
 
         public ManualLogSource Log { get; }

@@ -38,8 +38,6 @@ namespace Unity.Netcode
         internal static IEnumerable<NetworkManager> Peers => peers.ToArray();
 
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public NetworkSpawnManager? SpawnManager { get; private set; }
@@ -54,15 +52,15 @@ namespace Unity.Netcode
         public void Shutdown()
         {
             peers.Remove(this);
-            IsServer = IsHost = IsClient = IsListening = false;
+            IsServer = IsListening = false;
             SpawnManager = null;
             CustomMessagingManager = null;
         }
 
         private bool Listen(bool host, ulong clientId)
         {
-            IsServer = IsHost = host;
-            IsClient = IsListening = true;
+            IsServer = host;
+            IsListening = true;
             LocalClientId = clientId;
             SpawnManager = new NetworkSpawnManager();
             CustomMessagingManager = new CustomMessagingManager(this);
@@ -198,7 +196,6 @@ namespace Unity.Netcode
 
     public class NetworkVariable<T>
     {
-        public NetworkVariable(T value = default!) => Value = value;
-        public T Value { get; set; }
+        public T Value { get; set; } = default!;
     }
 }
