@@ -7,11 +7,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -39,8 +40,8 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        /// <summary>Scene objects count while their GameObject is active in the hierarchy.</summary>
-        internal virtual bool InScene => true;
+        /// <summary>Whether FindObjectsOfType sees it: scene objects whose GameObject is active, no assets.</summary>
+        internal virtual bool InScene => false;
 
         public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object =>
             new Il2CppReferenceArray<T>(Live.OfType<T>().Where(o => o.InScene).ToArray());
@@ -64,6 +65,12 @@ namespace UnityEngine
             new Il2CppReferenceArray<T>(Object.Live.OfType<T>().ToArray());
     }
 
+    public class ScriptableObject : Object
+    {
+        public ScriptableObject() { }
+        public ScriptableObject(IntPtr pointer) : base(pointer) { }
+    }
+
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new();
@@ -80,9 +87,10 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public bool activeSelf => active;
+        public string tag { get; set; } = "Untagged";
+        public Scene scene { get; set; } = new() { handle = 1 };
         public bool activeInHierarchy => active && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
-        internal override bool InScene => activeInHierarchy;
+        internal override bool InScene => activeInHierarchy && scene.IsValid();
 
         public void SetActive(bool value) => active = value;
 
@@ -101,17 +109,21 @@ namespace UnityEngine
                 components[0] = t;
             }
             else components.Add(c);
-            if (c.NeedsRect && transform is not RectTransform) AddComponent(typeof(RectTransform));
+            foreach (Type required in c.Requires)
+                if (!components.Any(required.IsInstanceOfType)) AddComponent(required);
             return c;
         }
 
         public T? GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
+        public Il2CppArrayBase<T> GetComponents<T>() where T : class => new Il2CppReferenceArray<T>(components.OfType<T>().ToArray());
         public T? GetComponentInChildren<T>(bool includeInactive = false) where T : class =>
-            GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+            transform.GetComponentInChildren<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) where T : class =>
             transform.GetComponentsInChildren<T>(includeInactive);
         public T? GetComponentInParent<T>(bool includeInactive = false) where T : class =>
             transform.GetComponentInParent<T>(includeInactive);
+        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive = false) where T : class =>
+            transform.GetComponentsInParent<T>(includeInactive);
 
         internal override void OnDestroy()
         {
@@ -132,10 +144,11 @@ namespace UnityEngine
         public GameObject gameObject => go!;
         public Transform transform => go!.transform;
         public override string name { get => go?.name ?? ""; set { if (go is not null) go.name = value; } }
-        internal override bool InScene => go is not null && go.activeInHierarchy;
+        internal override bool InScene => go is not null && go.InScene;
 
-        /// <summary>UI components turn their GameObject's Transform into a RectTransform.</summary>
-        internal virtual bool NeedsRect => false;
+        /// <summary>Components added with this one, as Unity's RequireComponent does; a RectTransform
+        /// replaces the plain Transform.</summary>
+        internal virtual Type[] Requires => Type.EmptyTypes;
 
         internal void Detach() => base.OnDestroy();
 
@@ -199,13 +212,11 @@ namespace UnityEngine
         public Transform(IntPtr pointer) : base(pointer) { }
 
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public virtual Quaternion localRotation { get; set; } = Quaternion.identity;
         public virtual Vector3 localScale { get => localScl; set => localScl = value; }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Transform? parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {
@@ -250,12 +261,6 @@ namespace UnityEngine
             rotation = rot;
             Vector3 ps = newParent?.lossyScale ?? Vector3.one;
             localScale = new(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
-        }
-
-        public void SetAsLastSibling()
-        {
-            parentT?.children.Remove(this);
-            parentT?.children.Add(this);
         }
 
         internal void TakeOver(Transform old)
