@@ -31,6 +31,7 @@ public sealed class Level
         level.Network = Make<NetworkManager>("NetworkManager", Vector3.zero);
         if (asClient) level.Network.StartClient();
         else level.Network.StartHost();
+        NetworkManager.Singleton = level.Network;
 
         BuildGround();
         level.Camera = Make<Camera>("Main Camera", new Vector3(0f, 24f, -14f));
@@ -48,7 +49,7 @@ public sealed class Level
         NetworkSingleton<ObjectiveDirector>.Instance = level.Director;
         Make<ObjectiveSpawnPoint>("ObjectiveSpawnPoint", new Vector3(10f, 0f, 10f));
 
-        BuildPlayers(level, asClient ? 1UL : 0UL);
+        BuildPlayers(level, level.Network.LocalClientId);
         BuildEnemies(level);
         BuildObjective(level);
         BuildFeatures();
