@@ -4,8 +4,15 @@
  * ghost, enemies of several base healths with an elite and a boss, a running objective with its
  * pieces and zone, the game's screen pointers, a geyser, a portal set, a tornado and glyph
  * circles. Kinds that the plug-in hooks are created through their Awake.
+ * The teammate's machine is a second network peer that prints what the plug-in sends it, and
+ * GiveMods fills the other mods' stand-ins once the host has loaded them.
  */
+using System;
 using System.Collections.Generic;
+using Il2CppInterop.Runtime;
+using MoreEvents;
+using SpellBrigadeTrinkets;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -21,6 +28,8 @@ public sealed class Level
     public Camera Camera = null!;
     public RunManager Run = null!;
     public NetworkManager Network = null!;
+    /// <summary>The teammate's machine: the host when the local player is a client, else a client.</summary>
+    public NetworkManager Teammate = null!;
     public ObjectiveDirector Director = null!;
     public readonly List<Enemy> Enemies = new();
 
@@ -32,6 +41,7 @@ public sealed class Level
         if (asClient) level.Network.StartClient();
         else level.Network.StartHost();
         NetworkManager.Singleton = level.Network;
+        BuildTeammatePeer(level, asClient);
 
         BuildGround();
         level.Camera = Make<Camera>("Main Camera", new Vector3(0f, 24f, -14f));
@@ -209,5 +219,61 @@ public sealed class Level
             circle.magicCircleConfiguration.MagicCircleEffectActiveDuration = 5f;
             glyphs.magicCircles!.Add(Host.Awake(circle));
         }
+    }
+
+    /// <summary>The message name the plug-in shares its finds under.</summary>
+    private const string Discovered = "SpellBrigadeMinimap.Discovered";
+
+    /// <summary>
+    /// The key the plug-in gives the Trinkets pickup behind the camera (its id with bit 62 set), in
+    /// the hex the plug-in sends: the teammate's find.
+    /// </summary>
+    public const string TeammateFind = "4000000000000002";
+
+    /// <summary>Plays the teammate's copy of the plug-in on its own peer: prints what arrives for it.</summary>
+    private static void BuildTeammatePeer(Level level, bool asClient)
+    {
+        level.Teammate = Make<NetworkManager>("TeammateNetworkManager", Vector3.zero);
+        if (asClient) level.Teammate.StartHost();
+        else level.Teammate.StartClient();
+        level.Teammate.CustomMessagingManager!.RegisterNamedMessageHandler(Discovered,
+            DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
+                (Action<ulong, FastBufferReader>)((sender, reader) =>
+                {
+                    reader.ReadValueSafe(out string payload);
+                    Console.WriteLine($"[teammate] from {sender}: {payload}");
+                }))!);
+    }
+
+    /// <summary>Sends finds as the teammate's plug-in would: a client to the host, the host to all.</summary>
+    public void TeammateSends(string payload)
+    {
+        using var writer = new FastBufferWriter(payload.Length * 2 + 64, Allocator.Temp);
+        writer.WriteValueSafe(payload);
+        var messages = Teammate.CustomMessagingManager!;
+        if (Teammate.IsServer) messages.SendNamedMessageToAll(Discovered, writer);
+        else messages.SendNamedMessage(Discovered, 0UL, writer);
+    }
+
+    /// <summary>
+    /// Gives the other mods' stand-ins, once the host has loaded them, what they hold in this level:
+    /// a MoreEvents ring, a followed network object and a safe zone, and two Trinkets pickups, one
+    /// in view and one behind the camera.
+    /// </summary>
+    public void GiveMods()
+    {
+        var target = Make<NetworkObject>("EventTarget", new Vector3(-10f, 0f, 0f));
+        target.Spawn();
+        Net.Current = new EventState
+        {
+            Markers =
+            {
+                new Marker { Kind = MarkerKind.Ring, Pos = new Vector3(0f, 0f, 6f), Radius = 5f, Color = new Color(1f, 0.3f, 0.8f, 0.5f) },
+                new Marker { Kind = MarkerKind.Follow, NetId = target.NetworkObjectId, Color = new Color(0.3f, 1f, 1f) },
+                new Marker { Kind = MarkerKind.Safe, Pos = new Vector3(-12f, 0f, -8f), Radius = 3f, Color = new Color(0.6f, 1f, 0.2f) },
+            },
+        };
+        TrinketsApi.Lying.Add(new Pickup { Id = 1, At = new Vector3(-4f, 0f, 4f), Color = new Color(1f, 0.6f, 0.1f), Name = "Lucky Coin" });
+        TrinketsApi.Lying.Add(new Pickup { Id = 2, At = new Vector3(8f, 0f, -30f), Color = new Color(0.5f, 0.4f, 1f), Name = "Old Key" });
     }
 }

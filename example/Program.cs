@@ -1,7 +1,8 @@
 /*
  * The start: `dotnet run --project example -- <folder> <frames> [Key@frame ...] [--client]`.
- * Loads the plug-in with <folder> as BepInEx's root, builds the level, runs the frames (pressing
- * each named key, or '+'-joined chord, at its frame) and prints the minimap's overlay.
+ * Loads the plug-in and the other mods' stand-ins with <folder> as BepInEx's root, builds the
+ * level, runs the frames (pressing each named key, or '+'-joined chord, at its frame; the teammate
+ * sends its find at TeammateFrame) and prints the minimap's overlay.
  */
 using System;
 using System.Collections.Generic;
@@ -12,6 +13,8 @@ namespace SpellBrigadeMinimap.Example;
 
 public static class Program
 {
+    public const int TeammateFrame = 30;
+
     public static int Main(string[] args)
     {
         if (args.Length < 2 || !int.TryParse(args[1], out int frames))
@@ -28,10 +31,13 @@ public static class Program
         }
 
         var host = new Host(args[0]);
-        host.Load(Path.Combine(AppContext.BaseDirectory, "SpellBrigadeMinimap.dll"));
-        Level.Build(args.Contains("--client"));
+        foreach (string plugin in new[] { "SpellBrigadeMinimap.dll", "MoreEvents.dll", "SpellBrigadeTrinkets.dll" })
+            host.Load(Path.Combine(AppContext.BaseDirectory, plugin));
+        var level = Level.Build(args.Contains("--client"));
+        level.GiveMods();
         for (int f = 1; f <= frames; f++)
         {
+            if (f == TeammateFrame) level.TeammateSends(Level.TeammateFind);
             host.Frame(presses.TryGetValue(f, out var keys) ? keys.ToArray() : Array.Empty<string>());
         }
         Console.Write(Host.Overlay());
