@@ -29,7 +29,8 @@ public sealed class World : IDisposable
     public readonly StringWriter Log = new();
     private readonly TextWriter console = Console.Out;
 
-    public World(bool asClient = false)
+    /// <param name="mods">Also load the other mods' stand-ins, as the example does, and give them this level's markers.</param>
+    public World(bool asClient = false, bool mods = false)
     {
         if (host == null)
         {
@@ -40,6 +41,29 @@ public sealed class World : IDisposable
         }
         Console.SetOut(Log);
         Level = Level.Build(asClient);
+        if (mods) GiveMods();
+    }
+
+    /// <summary>
+    /// Loads the stand-ins once per process; the plug-in's bridges are made anew, since each looks
+    /// its mod up only once. What the level gives the stand-ins is taken back when the test ends.
+    /// </summary>
+    private void GiveMods()
+    {
+        if (!BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins.ContainsKey(TrinketsBridge.PluginGuid))
+        {
+            foreach (string plugin in new[] { "MoreEvents.dll", "SpellBrigadeTrinkets.dll" })
+                host!.Load(Path.Combine(AppContext.BaseDirectory, plugin));
+        }
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        typeof(MinimapBehaviour).GetField("bridge", flags)!.SetValue(Behaviour, new MoreEventsBridge());
+        typeof(MinimapBehaviour).GetField("trinketsBridge", flags)!.SetValue(Behaviour, new TrinketsBridge());
+        Level.GiveMods();
+        restore.Add(() =>
+        {
+            MoreEvents.Net.Current = null;
+            SpellBrigadeTrinkets.TrinketsApi.Lying = new();
+        });
     }
 
     internal static MinimapConfig Settings => Mod.Settings!;
@@ -82,7 +106,10 @@ public sealed class World : IDisposable
     {
         foreach (var undo in restore) undo();
         Level.Network.Shutdown();
-        foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => !kept.Contains(g)))
+        Level.Teammate.Shutdown();
+        // What the plug-in adds under its own objects later (its map's icons) stays with them.
+        static GameObject Top(Transform t) => t.parent == null ? t.gameObject : Top(t.parent);
+        foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => !kept.Contains(Top(g.transform))))
         {
             UnityEngine.Object.Destroy(go);
         }
