@@ -981,7 +981,8 @@ namespace SpellBrigadeMinimap
             }
             catch (Exception e) { LogOnce.Error("finding tornadoes", e); }
 
-            if (!featuresLogged)
+            // Circles are looked up last, so a set circle timer means every lookup has run once.
+            if (!featuresLogged && nextCircleLookup > 0f)
             {
                 // The summary waits until something has been found and is then written once per
                 // run.
