@@ -3,12 +3,14 @@
  * a door to the ground outside, rocks, a bush and a river, the local player with a teammate and a
  * ghost, enemies of several base healths with an elite and a boss, a running objective with its
  * pieces and zone, the game's screen pointers, a geyser, a portal set, a tornado and glyph
- * circles. Kinds that the plug-in hooks are created through their Awake.
+ * circles, and a HUD panel of the game's in the minimap's corner. Kinds that the plug-in hooks are
+ * created through their Awake.
  */
 using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.UI;
 
 namespace SpellBrigadeMinimap.Example;
 
@@ -53,6 +55,7 @@ public sealed class Level
         BuildEnemies(level);
         BuildObjective(level);
         BuildFeatures();
+        BuildHud(level);
         return level;
     }
 
@@ -209,5 +212,19 @@ public sealed class Level
             circle.magicCircleConfiguration.MagicCircleEffectActiveDuration = 5f;
             glyphs.magicCircles!.Add(Host.Awake(circle));
         }
+    }
+
+    /// <summary>The game's panel of collected artifacts, in the bottom right corner where the map sits.</summary>
+    public Image HudPanel = null!;
+
+    private static void BuildHud(Level level)
+    {
+        var canvas = new GameObject("GameHud").AddComponent<Canvas>();
+        level.HudPanel = new GameObject("ArtifactsPanel").AddComponent<Image>();
+        var rt = level.HudPanel.rectTransform;
+        rt.SetParent(canvas.transform, false);
+        rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(1f, 0f);
+        rt.anchoredPosition = new Vector2(-16f, 16f);
+        rt.sizeDelta = new Vector2(240f, 64f);
     }
 }

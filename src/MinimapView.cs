@@ -456,6 +456,8 @@ internal sealed class MinimapView
     {
         // Passing null hides the layout image, and Render then stops positioning it.
         map = baked;
+        // Null comes when a run ends; the next run's HUD is new, so it is looked for afresh.
+        if (baked == null) hud.Reset();
         layout.texture = baked?.Texture;
         layout.enabled = baked != null;
     }
