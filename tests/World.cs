@@ -17,7 +17,8 @@ public class WorldCollection { }
 
 /// <summary>
 /// The plug-in loaded once by the example's host, as BepInEx loads it, and a fresh example level
-/// for each test. Settings a test changes through Set are put back when it ends.
+/// for each test. Settings a test changes through Set are put back when it ends. What the plug-in
+/// had made by then stays, with all that it adds under it later.
 /// </summary>
 public sealed class World : IDisposable
 {
@@ -49,7 +50,7 @@ public sealed class World : IDisposable
     public void Set<T>(ConfigEntry<T> entry, T value)
     {
         T old = entry.Value;
-        restore.Add(() => entry.Value = old);
+        restore.Insert(0, () => entry.Value = old); // undone last first, so a setting set twice ends as it began
         entry.Value = value;
     }
 
@@ -82,7 +83,7 @@ public sealed class World : IDisposable
     {
         foreach (var undo in restore) undo();
         Level.Network.Shutdown();
-        foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => !kept.Contains(g)))
+        foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => !kept.Contains(g.transform.root.gameObject)))
         {
             UnityEngine.Object.Destroy(go);
         }

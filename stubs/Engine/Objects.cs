@@ -217,6 +217,7 @@ namespace UnityEngine
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Transform? parent { get => parentT; set => SetParent(value, true); }
+        public Transform root => parentT is null ? this : parentT.root;
 
         public Vector3 position
         {
