@@ -192,6 +192,7 @@ public class MarkersLayoutTests
             Reinstall(true, "0.9/other|" + stored.Split('|')[1]);
             Assert.Contains("(0 proved in an earlier session)", w.Log.ToString());
             Assert.False(Spawned.Objectives.Trusted);
+            // The three names proved for this version trust every hooked kind at startup.
             Reinstall(true, stored);
             Assert.True(Spawned.Objectives.Trusted && Spawned.Tornadoes.Trusted);
         }
@@ -203,6 +204,7 @@ public class MarkersLayoutTests
     {
         Reinstall(true, "");
         using var w = new World();
+        // Made without its Awake, so the hook never reports it.
         var missed = new GameObject("MagicCircle").AddComponent<MagicCircle>();
         missed.transform.position = new Vector3(8f, 0f, 8f);
         missed.radius = 2f;
