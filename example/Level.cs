@@ -3,9 +3,9 @@
  * a door to the ground outside, rocks, a bush and a river, the local player with a teammate and a
  * ghost, enemies of several base healths with an elite and a boss, a running objective with its
  * pieces and zone, the game's screen pointers, a geyser, a portal set, a tornado and glyph
- * circles. Kinds that the plug-in hooks are created through their Awake.
- * The teammate's machine is a second network peer that prints what the plug-in sends it, and
- * GiveMods fills the other mods' stand-ins once the host has loaded them.
+ * circles, and a HUD panel of the game's in the minimap's corner. Kinds that the plug-in hooks are
+ * created through their Awake. The teammate's machine is a second network peer that prints what
+ * the plug-in sends it, and GiveMods fills the other mods' stand-ins once the host has loaded them.
  */
 using System;
 using System.Collections.Generic;
@@ -16,6 +16,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.UI;
 
 namespace SpellBrigadeMinimap.Example;
 
@@ -63,6 +64,7 @@ public sealed class Level
         BuildEnemies(level);
         BuildObjective(level);
         BuildFeatures();
+        BuildHud(level);
         return level;
     }
 
@@ -275,5 +277,19 @@ public sealed class Level
         };
         TrinketsApi.Lying.Add(new Pickup { Id = 1, At = new Vector3(-4f, 0f, 4f), Color = new Color(1f, 0.6f, 0.1f), Name = "Lucky Coin" });
         TrinketsApi.Lying.Add(new Pickup { Id = 2, At = new Vector3(8f, 0f, -30f), Color = new Color(0.5f, 0.4f, 1f), Name = "Old Key" });
+    }
+
+    /// <summary>The game's panel of collected artifacts, in the bottom right corner where the map sits.</summary>
+    public Image HudPanel = null!;
+
+    private static void BuildHud(Level level)
+    {
+        var canvas = new GameObject("GameHud").AddComponent<Canvas>();
+        level.HudPanel = new GameObject("ArtifactsPanel").AddComponent<Image>();
+        var rt = level.HudPanel.rectTransform;
+        rt.SetParent(canvas.transform, false);
+        rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(1f, 0f);
+        rt.anchoredPosition = new Vector2(-16f, 16f);
+        rt.sizeDelta = new Vector2(240f, 64f);
     }
 }
