@@ -80,9 +80,12 @@ public sealed class World : IDisposable
 
     public void Dispose()
     {
-        foreach (var undo in restore) undo();
+        // Last first, so a setting changed twice ends at the value it had before the test.
+        foreach (var undo in Enumerable.Reverse(restore)) undo();
         Level.Network.Shutdown();
-        foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => !kept.Contains(g)))
+        // The map's own pooled images, made as a test draws, stay with the map.
+        foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>()
+            .Where(g => !kept.Contains(g) && g.GetComponentInParent<Canvas>(true)?.name != "SpellBrigadeMinimap"))
         {
             UnityEngine.Object.Destroy(go);
         }
