@@ -1,9 +1,10 @@
 /*
  * One small level built as the game would build it: a run, a walled arena of walkable ground with
  * a door to the ground outside, rocks, a bush and a river, the local player with a teammate and a
- * ghost, enemies of several base healths with an elite and a boss, a running objective with its
- * pieces and zone, the game's screen pointers, a geyser, a portal set, a tornado and glyph
- * circles. Kinds that the plug-in hooks are created through their Awake.
+ * ghost, enemies of several base healths with an elite and a boss, the jellyfish event, a running
+ * objective with its pieces and zone, an order objective's pillars, the game's screen pointers, a
+ * HUD text in the game's font, a geyser, a portal set, a tornado and glyph circles. Kinds that the
+ * plug-in hooks are created through their Awake.
  */
 using System.Collections.Generic;
 using Unity.Netcode;
@@ -53,6 +54,7 @@ public sealed class Level
         BuildEnemies(level);
         BuildObjective(level);
         BuildFeatures();
+        BuildMarkers(level);
         return level;
     }
 
@@ -146,11 +148,13 @@ public sealed class Level
 
     private static void BuildEnemies(Level level)
     {
-        for (int i = 0; i < 10; i++) AddEnemy(level, EnemyType.Bonegrip, 10f, new Vector3(-12f + i, 0f, 12f));
+        // A type of its own for each rank: the plug-in reads health once per type and counts
+        // Bonegrip and Jellyfish as mini-bosses.
+        for (int i = 0; i < 10; i++) AddEnemy(level, EnemyType.Skeleton, 10f, new Vector3(-12f + i, 0f, 12f));
         AddEnemy(level, EnemyType.Sdarot_DraculaAI, 40f, new Vector3(12f, 0f, 2f));
-        AddEnemy(level, EnemyType.Jellyfish, 100f, new Vector3(14f, 0f, -2f));
+        AddEnemy(level, EnemyType.Golem, 100f, new Vector3(14f, 0f, -2f));
         AddEnemy(level, EnemyType.Sdarot_EliteKing, 30f, new Vector3(-14f, 0f, -4f));
-        AddEnemy(level, EnemyType.Sdarot_DraculaAI, 5000f, new Vector3(0f, 0f, -15f), boss: true);
+        AddEnemy(level, EnemyType.Warlord, 5000f, new Vector3(0f, 0f, -15f), boss: true);
     }
 
     /// <summary>A push objective: three pieces to push into its zone, with the game's pointers.</summary>
@@ -180,6 +184,42 @@ public sealed class Level
         pointer.pointerType = type;
         pointer.wasShown = true;
         pointers.activePointers![target] = pointer;
+    }
+
+    /// <summary>
+    /// The jellyfish event's jellyfish with its trail, a big enemy off the map that the game
+    /// points at, an order objective's three pillars lit in a fixed order, and a HUD text in the
+    /// game's font.
+    /// </summary>
+    private static void BuildMarkers(Level level)
+    {
+        var jelly = Make<JellyfishEventEnemyController>("Jellyfish", new Vector3(14f, 0f, -6f));
+        jelly.enemyHealthContainer = jelly.gameObject.AddComponent<EnemyHealthContainer>();
+        jelly.enemyHealthContainer.maxHealth = 20f;
+        Host.Awake(jelly);
+        var trail = Make<JellyfishDamageTrail>("JellyfishTrail", Vector3.zero);
+        for (int i = 1; i <= 3; i++)
+        {
+            trail.Segments!.Add(Make<JellyfishDamageTrailSegment>("Segment", new Vector3(14f + i, 0f, -6f - 2f * i)));
+        }
+        Host.Awake(trail);
+
+        var far = AddEnemy(level, EnemyType.Sdarot_DraculaAI, 40f, new Vector3(-24f, 0f, -46f));
+        Point(Singleton<ScreenPointerManager>.Instance, far.transform, PointerType.Danger);
+
+        var order = Make<OrderObjective>("OrderObjective", new Vector3(-8f, 0f, -8f));
+        var determiner = new SimonSaysOrderDeterminer { sequencePosition = 1 };
+        for (int i = 0; i < 3; i++)
+        {
+            var pillar = Make<OrderObjectiveInteractable>("OrderPillar", new Vector3(-12f + 4f * i, 0f, -8f));
+            order.interactableObjects!.Add(pillar);
+            determiner.determinedOrder!.Add((i + 2) % 3);
+        }
+        order.interactableObjects![2].state = OrderObjectiveInteractableState.CORRECT;
+        order.currentOrderDeterminer = determiner;
+        Host.Awake(order);
+
+        Make<TMPro.TextMeshProUGUI>("HudText", Vector3.zero).font = new TMPro.TMP_FontAsset { name = "GameFont SDF" };
     }
 
     private static void BuildFeatures()

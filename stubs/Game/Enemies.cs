@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
 
-public enum EnemyType { Bonegrip, Jellyfish, Sdarot_DraculaAI, Sdarot_EliteKing }
+public enum EnemyType { Bonegrip, Jellyfish, Sdarot_DraculaAI, Sdarot_EliteKing, Skeleton, Golem, Warlord }
 
 public class Enemy : NetworkBehaviour
 {
