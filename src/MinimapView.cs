@@ -754,6 +754,7 @@ internal sealed class MinimapView
 
         // Counters are placed in the icon pool before End, so they sit over every map marker.
         if (cfg.ShowObjectives.Value) DrawCounters(s.Objectives, halfSize);
+        else foreach (var t in counterTexts) t.enabled = false;   // the game-font labels sit outside the pool
         icons.End();
 
         // The "you are here" arrow points where the player is facing, on screen.
