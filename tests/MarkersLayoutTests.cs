@@ -103,14 +103,15 @@ public class MarkersLayoutTests
         ScreenPointerManager.Instance!.activePointers!.Remove(unpointed.transform);
         w.Frames(150);
         var crate = World.Field<Sprite[]>("pieceSprites")[(int)PieceKind.Crate];
-        // The game's own pointers always pin; glyphs need Objectives, unpointed pieces Everything.
-        foreach (var (mode, crates, glyphs) in new[]
-            { (EdgePointerMode.GameOnly, 2, 0), (EdgePointerMode.Objectives, 2, 2), (EdgePointerMode.Everything, 3, 2) })
+        // The game's own pointers always pin; the two glyphs and the order objective's three pillars
+        // need Objectives, unpointed pieces Everything.
+        foreach (var (mode, crates, pins) in new[]
+            { (EdgePointerMode.GameOnly, 2, 0), (EdgePointerMode.Objectives, 2, 5), (EdgePointerMode.Everything, 3, 5) })
         {
             w.Set(World.Settings.EdgePointers, mode);
             w.Frames(2);
             // A pinned crate is drawn at 0.8 of its 18 units; the counter's crate is another size.
-            Assert.Equal((crates, glyphs), (Drawn(crate).Count(i => i.rectTransform.sizeDelta.x == 18f * 0.8f), Drawn("pointer").Count));
+            Assert.Equal((crates, pins), (Drawn(crate).Count(i => i.rectTransform.sizeDelta.x == 18f * 0.8f), Drawn("pointer").Count));
         }
     }
 
