@@ -1,9 +1,9 @@
 /*
  * One small level built as the game would build it: a run, a walled arena of walkable ground with
- * a door to the ground outside, rocks, a bush and a river, the local player with a teammate and a
- * ghost, enemies of several base healths with an elite and a boss, a running objective with its
- * pieces and zone, the game's screen pointers, a geyser, a portal set, a tornado and glyph
- * circles. Kinds that the plug-in hooks are created through their Awake.
+ * a door to the ground outside, rocks, a pillar, a bush, scorched ground and a river, the local
+ * player with a teammate and a ghost, enemies of several base healths with an elite and a boss, a
+ * running objective with its pieces and zone, the game's screen pointers, a geyser, a portal set,
+ * a tornado and glyph circles. Kinds that the plug-in hooks are created through their Awake.
  */
 using System.Collections.Generic;
 using Unity.Netcode;
@@ -77,7 +77,8 @@ public sealed class Level
 
     /// <summary>
     /// Ground at height 0: the arena, the ring outside the wall, and a door in the east wall that
-    /// joins them. The wall itself has no walkable ground.
+    /// joins them. The wall itself has no walkable ground. The ground's picture reaches a unit past
+    /// its NavMesh, as a level's art reaches past the edge of where one can walk.
     /// </summary>
     private static void BuildGround()
     {
@@ -86,7 +87,7 @@ public sealed class Level
         void Ground(float x0, float z0, float x1, float z1)
         {
             NavMesh.Walkable.Add(new Bounds(new Vector3((x0 + x1) / 2f, -0.5f, (z0 + z1) / 2f), new Vector3(x1 - x0, 1f, z1 - z0)));
-            Scenery("Ground", new Vector3((x0 + x1) / 2f, -0.5f, (z0 + z1) / 2f), new Vector3(x1 - x0, 1f, z1 - z0),
+            Scenery("Ground", new Vector3((x0 + x1) / 2f, -0.5f, (z0 + z1) / 2f), new Vector3(x1 - x0 + 2f, 1f, z1 - z0 + 2f),
                 new Color(0.35f, 0.55f, 0.3f), false);
         }
         Ground(-a, -a, a, a);
@@ -112,6 +113,17 @@ public sealed class Level
         river.riverRenderer = river.gameObject.AddComponent<LineRenderer>();
         river.riverRenderer.bounds = new Bounds(new Vector3(0f, 0.05f, 14f), new Vector3(2f * a, 0.1f, 2f));
         river.riverRenderer.sharedMaterial = new Material(Shader.Find("Water")) { color = new Color(0.2f, 0.4f, 0.9f) };
+        BuildMapScenery();
+    }
+
+    /// <summary>
+    /// Scenery for the level map's settings: a stone pillar whose collider the game keeps elsewhere,
+    /// so only its name makes it an obstacle, and a patch of scorched, dark ground.
+    /// </summary>
+    private static void BuildMapScenery()
+    {
+        Scenery("StonePillar", new Vector3(0f, 1.5f, 8f), new Vector3(2f, 3f, 2f), new Color(0.55f, 0.5f, 0.45f), false);
+        Scenery("Scorch", new Vector3(12f, 0.01f, -14f), new Vector3(4f, 0.02f, 4f), new Color(0.1f, 0.09f, 0.08f), false);
     }
 
     private static void BuildPlayers(Level level, ulong localId)
