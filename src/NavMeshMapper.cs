@@ -382,7 +382,11 @@ internal sealed class NavMeshMapper
                 // CaptureTints read _scenery, and ShowArt and Recompose read _classes.
                 _scenery = ScanScenery();
                 _classes = ClassifyArena(SolidSceneryCells());
-                bool replaced = Replace(MapPainter.Paint(_flood, _classes, FlatPalette, Padding), FilterMode.Bilinear);
+                PaintedMap? flat = MapPainter.Paint(_flood, _classes, FlatPalette, Padding);
+                // The flat map is the finished minimap until a level picture replaces it (and its
+                // debug image).
+                DebugImages.Save("4-minimap", flat?.Image!);
+                bool replaced = Replace(flat, FilterMode.Bilinear);
                 LogFinished(now);
                 TakePicture();
                 return replaced;
