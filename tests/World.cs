@@ -33,6 +33,9 @@ public sealed class World : IDisposable
     {
         if (host == null)
         {
+            // What tests outside this collection left in the scene (a goo zone's collider, say) is
+            // no part of the example's level.
+            foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>()) UnityEngine.Object.Destroy(go);
             host = new Host(Path.Combine(Path.GetTempPath(), "minimap-tests-" + Environment.ProcessId));
             host.Load(typeof(Plugin).Assembly.Location);
             host.Frame();
