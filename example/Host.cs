@@ -90,27 +90,29 @@ public sealed class Host
         b.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
             null, Type.EmptyTypes, null)?.Invoke(b, null);
 
+    /// <summary>The enabled images under the plug-in's canvas that are active; none while the map is hidden.</summary>
+    public static List<Graphic> MapGraphics() => UnityEngine.Object.FindObjectsOfType<Canvas>()
+        .Where(c => c.name == "SpellBrigadeMinimap")
+        .SelectMany(c => c.GetComponentsInChildren<Graphic>(false)).Where(g => g.enabled).ToList();
+
     /// <summary>Each active image under the plug-in's canvas: its picture, size, position and colour.</summary>
     public static string Overlay()
     {
         var text = new StringBuilder();
-        foreach (Canvas canvas in UnityEngine.Object.FindObjectsOfType<Canvas>())
+        var graphics = MapGraphics();
+        text.AppendLine($"minimap: {(graphics.Count > 0 ? "shown" : "hidden")}");
+        foreach (Graphic g in graphics)
         {
-            var graphics = canvas.GetComponentsInChildren<Graphic>(false).Where(g => g.enabled).ToList();
-            text.AppendLine($"canvas '{canvas.name}': map {(graphics.Count > 0 ? "shown" : "hidden")}");
-            foreach (Graphic g in graphics)
-            {
-                Texture? texture = g is Image image ? image.sprite?.texture : g is RawImage raw ? raw.texture : null;
-                string picture = (g is Image ? "sprite " : "texture ")
-                    + (texture != null ? $"{texture.name} {texture.width}x{texture.height}" : "none");
-                var rt = g.rectTransform;
-                var corners = new Il2CppStructArray<Vector3>(4);
-                rt.GetWorldCorners(corners);
-                Vector3 centre = (corners[0] + corners[2]) * 0.5f;
-                Color c = g.color;
-                text.AppendLine($"  {g.name}: {picture}, size {rt.sizeDelta.x:0.#}x{rt.sizeDelta.y:0.#}, " +
-                    $"at ({centre.x:0.#}, {centre.y:0.#}), colour ({c.r:0.##}, {c.g:0.##}, {c.b:0.##}, {c.a:0.##})");
-            }
+            Texture? texture = g is Image image ? image.sprite?.texture : g is RawImage raw ? raw.texture : null;
+            string picture = (g is Image ? "sprite " : "texture ")
+                + (texture != null ? $"{texture.name} {texture.width}x{texture.height}" : "none");
+            var rt = g.rectTransform;
+            var corners = new Il2CppStructArray<Vector3>(4);
+            rt.GetWorldCorners(corners);
+            Vector3 centre = (corners[0] + corners[2]) * 0.5f;
+            Color c = g.color;
+            text.AppendLine($"  {g.name}: {picture}, size {rt.sizeDelta.x:0.#}x{rt.sizeDelta.y:0.#}, " +
+                $"at ({centre.x:0.#}, {centre.y:0.#}), colour ({c.r:0.##}, {c.g:0.##}, {c.b:0.##}, {c.a:0.##})");
         }
         return text.ToString();
     }

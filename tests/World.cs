@@ -103,8 +103,7 @@ public sealed class World : IDisposable
         return (T)field.GetValue(owner)!;
     }
 
-    public static bool MapShown => UnityEngine.Object.FindObjectsOfType<Canvas>()
-        .Any(c => c.name == "SpellBrigadeMinimap" && c.GetComponentsInChildren<Graphic>(false).Any());
+    public static bool MapShown => Host.MapGraphics().Count > 0;
 
     public void Dispose()
     {
