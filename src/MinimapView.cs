@@ -732,10 +732,10 @@ internal sealed class MinimapView
 
         if (cfg.ShowMoreEvents.Value)
         {
-            // Point markers only.
+            // Point markers and zero-radius zones.
             foreach (var m in markers)
             {
-                if (m.Zone) continue;   // already placed as a coloured zone above
+                if (m.Zone && m.Radius > 0f) continue;   // already placed as a coloured zone above
                 var p = MapMath.WorldToPanel(in view, m.Pos);
                 // Event points are fixed 16-unit diamonds in their own colour and pin to the rim.
                 DrawPoint(diamond, m.Color, p, 16f, halfSize, clamp: true);

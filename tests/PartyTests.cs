@@ -45,6 +45,11 @@ public class PartyTests
         Object.FindObjectOfType<NetworkObject>()!.transform.position += new Vector3(0f, 0f, 5f);
         w.Frames(1);
         Assert.NotEqual(at, Drawn(Cyan).Single().rectTransform.anchoredPosition);
+        // A zone of radius 0 shows as a diamond.
+        var point = new Color(0.9f, 0.9f, 0.1f);
+        MoreEvents.Net.Current!.Markers.Add(new MoreEvents.Marker { Kind = MoreEvents.MarkerKind.Safe, Pos = new Vector3(3f, 0f, 3f), Color = point });
+        w.Frames(1);
+        Assert.Equal(World.Field<Sprite>("diamond"), Drawn(point).Single().sprite);
     }
 
     [Fact]

@@ -5,11 +5,14 @@ namespace SpellBrigadeMinimap.Tests;
 
 public class WalkableFloodTests
 {
-    /// <summary>Floods a 64-cell grid whose cell (x, y) spans world [x, x + 1) x [y, y + 1).</summary>
-    static WalkableFlood Flood(System.Func<int, int, bool> walkable, float seedX = 32.5f, float seedZ = 32.5f)
+    /// <summary>Floods a 64-cell grid whose cell (x, y) spans world [x, x + 1) x [y, y + 1),
+    /// from the seed and then the later seeds, as Tick seeds the player and then the spawn point.</summary>
+    static WalkableFlood Flood(System.Func<int, int, bool> walkable, float seedX = 32.5f, float seedZ = 32.5f,
+                               params (float X, float Z)[] laterSeeds)
     {
         var f = new WalkableFlood(64, 1f, 32f, 32f);
         f.Seed(seedX, seedZ, 0f);
+        foreach (var (x, z) in laterSeeds) f.Seed(x, z, 0f);
         // Ground rises one unit per cell in x, so heights show which cell a probe read.
         GroundProbe probe = (float x, float z, float hint, out float y) =>
         {
@@ -95,5 +98,7 @@ public class WalkableFloodTests
         Assert.Null(ArenaFinder.FindOuterBand(Flood(Walled), 2, out float kept, alsoBlocked));
         Assert.True(kept < ArenaFinder.MinKept);
         Assert.NotNull(ArenaFinder.FindOuterBand(Flood(Walled), 2, out _, alsoBlocked, minArenaCells: 100));
+        // The player seeded outside the wall, then the spawn point inside: the band holds the player.
+        Assert.Null(ArenaFinder.FindOuterBand(Flood(Walled, 5.5f, 5.5f, (32.5f, 32.5f)), 2, out _));
     }
 }

@@ -40,7 +40,8 @@ namespace SpellBrigadeMinimap.Core
         public int MaxY { get; private set; } = -1;
         /// <summary>Highest walkable ground found, so a camera above it sees all of it.</summary>
         public float MaxHeight { get; private set; } = float.NegativeInfinity;
-        /// <summary>Grid index of the latest seed, where the player stood; -1 before any seed.</summary>
+        /// <summary>Grid index of the first seed, the player's cell where the grid is anchored; -1
+        /// before any seed.</summary>
         public int SeedIndex { get; private set; } = -1;
         /// <summary>A walkable cell lay on the grid's edge, so the level may reach beyond the grid.</summary>
         public bool TouchedBorder { get; private set; }
@@ -77,7 +78,7 @@ namespace SpellBrigadeMinimap.Core
         public void Seed(float x, float z, float y)
         {
             CellIndex(x, z, out int i);
-            SeedIndex = i;
+            if (SeedIndex < 0) SeedIndex = i;
             Enqueue(i, y);
         }
 
