@@ -37,7 +37,7 @@ internal static class GameIcons
 
     /// <summary>
     /// Keyed by sprite name. The first sprite stored for a name stays, and later ones with the same
-    /// name are ignored.
+    /// name are ignored while it lives.
     /// </summary>
     private static readonly Dictionary<string, Sprite> originals = new();
     private static readonly HashSet<nint> offered = new();
@@ -87,12 +87,12 @@ internal static class GameIcons
             if (!offered.Add(icon.Pointer)) { return; } // already looked at
 
             // After a clear, sprites already seen get looked at again. That is harmless, because a
-            // name already known is never replaced.
+            // name already known is replaced only once its sprite is gone.
             if (offered.Count > 512) { offered.Clear(); } // bounded
 
             var name = icon.name;
             // Uses an exact, case-sensitive prefix match.
-            if (name != null && name.StartsWith(Prefix, StringComparison.Ordinal) && !originals.ContainsKey(name))
+            if (name != null && name.StartsWith(Prefix, StringComparison.Ordinal) && !(originals.TryGetValue(name, out var live) && live != null))
             {
                 originals[name] = icon;
             }
@@ -172,7 +172,7 @@ internal static class GameIcons
                 if (sprite == null) { continue; }
 
                 var name = sprite.name;
-                if (name != null && name.StartsWith(Prefix, StringComparison.Ordinal) && !originals.ContainsKey(name))
+                if (name != null && name.StartsWith(Prefix, StringComparison.Ordinal) && !(originals.TryGetValue(name, out var live) && live != null))
                 {
                     originals[name] = sprite;
                     added++;

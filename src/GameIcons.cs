@@ -43,7 +43,7 @@ static class GameIcons
 
     /// <summary>
     /// Maps each name to a sprite. The first sprite seen under a name is kept, and later ones with
-    /// the same name are ignored.
+    /// the same name are ignored while it lives.
     /// </summary>
     static readonly Dictionary<string, Sprite> originals = new();
     /// <summary>
@@ -88,7 +88,7 @@ static class GameIcons
             if (offered.Count > 512) offered.Clear();
             var name = icon.name;
             if (name != null && name.StartsWith(Prefix, StringComparison.Ordinal)
-                && !originals.ContainsKey(name))
+                && !(originals.TryGetValue(name, out var live) && live))
                 originals[name] = icon;
         }
         catch (Exception ex) { LogOnce.Error("reading a game icon's name", ex); }
@@ -156,7 +156,7 @@ static class GameIcons
                 if (!s) continue;
                 var name = s.name;
                 if (name != null && name.StartsWith(Prefix, StringComparison.Ordinal)
-                    && !originals.ContainsKey(name))
+                    && !(originals.TryGetValue(name, out var live) && live))
                 {
                     originals[name] = s;
                     found++;

@@ -258,7 +258,7 @@ internal sealed class ObjectivePieces
         Read("ui_ping_objective_order", order != null && !order.isDespawning ? order.GetTimeLimitTimer() : null);
         Read("ui_ping_objective_capture", capture != null && !capture.isDespawning ? capture.GetTimeLimitTimer() : null);
         Read("ui_ping_objective_hunttarget", hunt != null && !hunt.isDespawning ? hunt.GetTimeLimitTimer() : null);
-        Read("ui_ping_objective_sacrifice", sacrifice != null ? sacrifice.GetTimeLimitTimer() : null);
+        Read("ui_ping_objective_sacrifice", sacrifice != null && !sacrifice.hasEnded ? sacrifice.GetTimeLimitTimer() : null);
     }
 
     /// <summary>Seconds left on the game clock for an objective's icon, or NaN when it has no limit.</summary>

@@ -344,10 +344,10 @@ namespace SpellBrigadeMinimap
         {
             try
             {
-                // The object is tried first, then its children (inactive ones included), then its
-                // parents, and the first solid collider found is returned.
+                // The object is tried first, then its active children (an inactive one stops
+                // nothing), then its parents, and the first solid collider found is returned.
                 foreach (var c in go.GetComponents<Collider>()) if (IsSolid(c)) return c;
-                foreach (var c in go.GetComponentsInChildren<Collider>(true)) if (IsSolid(c)) return c;
+                foreach (var c in go.GetComponentsInChildren<Collider>(false)) if (IsSolid(c)) return c;
                 foreach (var c in go.GetComponentsInParent<Collider>(true)) if (IsSolid(c)) return c;
             }
             catch { }

@@ -157,10 +157,10 @@ namespace SpellBrigadeMinimap
         {
             try
             {
-                // Own components, then children (inactive included), then parents. The first solid
+                // Own components, then active children, then parents. The first solid
                 // collider wins, and an exception counts as none.
                 foreach (Collider c in go.GetComponents<Collider>()) if (IsSolid(c)) return c;
-                foreach (Collider c in go.GetComponentsInChildren<Collider>(true)) if (IsSolid(c)) return c;
+                foreach (Collider c in go.GetComponentsInChildren<Collider>(false)) if (IsSolid(c)) return c;
                 foreach (Collider c in go.GetComponentsInParent<Collider>(true)) if (IsSolid(c)) return c;
             }
             catch { }

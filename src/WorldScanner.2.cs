@@ -198,6 +198,7 @@ internal sealed class WorldScanner
         if (!wantEnemies)
         {
             Enemies.Clear();
+            Bosses.Clear();
         }
         else if (now >= nextEnemyScan)
         {
@@ -1132,7 +1133,6 @@ internal sealed class WorldScanner
         switch (t)
         {
             case PointerType.Config:
-            case PointerType.OtherPlayer:
                 kind = PoiKind.Objective; return true;
             case PointerType.Health:
                 kind = PoiKind.Health; return true;
@@ -1145,6 +1145,7 @@ internal sealed class WorldScanner
                 kind = PoiKind.Downed; return true;
             case PointerType.Boss:
                 kind = PoiKind.Boss; return true;
+            case PointerType.OtherPlayer: // teammates are drawn by ScanPlayers
             default:
                 // A pointer type not listed here is only noted, never drawn as a poi.
                 kind = default;

@@ -383,7 +383,7 @@ namespace SpellBrigadeMinimap
 
             // Only the drawn trail dots are cleared; the jellyfish lists themselves are kept for
             // when enemies are switched back on.
-            if (!wantEnemies) { Enemies.Clear(); TrailDots.Clear(); }
+            if (!wantEnemies) { Enemies.Clear(); Bosses.Clear(); TrailDots.Clear(); }
             else if (now >= nextEnemyScan) { nextEnemyScan = now + EnemyInterval; ScanEnemies(); }
 
             // PointedEnemies is filled only during ScanPois, so it is cleared together with the

@@ -54,6 +54,7 @@ public class MarkersTests
         w.Set(World.Settings.ShowEnemies, false);
         w.Frames(3);
         Assert.All(World.Field<PixelBuffer>("dotPixels").Data, b => Assert.Equal(0, b));
+        Assert.Empty(World.Field<WorldScanner>("scanner").Bosses);
         Assert.DoesNotContain(Drawn(), i => i.sprite == World.Field<Sprite>("boss")
             || World.Field<Sprite[]>("enemyMarks").Contains(i.sprite));
     }
