@@ -19,9 +19,9 @@ namespace SpellBrigadeMinimap.Core
             // The tables carry an extra zero row and column (width w + 1). This lets box sums at
             // x0 = 0 or y0 = 0 read index 0 without a branch.
             int w = img.Width, h = img.Height, sw = w + 1;
-            // sum holds the red channel. The tables use long because 255 times the pixel count
+            // Each table holds one channel. The tables use long because 255 times the pixel count
             // exceeds int beyond about 8.4 million pixels.
-            var sum = new long[sw * (h + 1)];
+            var red = new long[sw * (h + 1)];
             var green = new long[sw * (h + 1)];
             var blue = new long[sw * (h + 1)];
 
@@ -32,7 +32,7 @@ namespace SpellBrigadeMinimap.Core
                     int at = (y + 1) * sw + x + 1, left = (y + 1) * sw + x, up = y * sw + x + 1, both = y * sw + x;
                     // Each entry is the channel total over the rectangle from (0,0) to (x,y)
                     // inclusive.
-                    sum[at] = p.R + sum[up] + sum[left] - sum[both];
+                    red[at] = p.R + red[up] + red[left] - red[both];
                     green[at] = p.G + green[up] + green[left] - green[both];
                     blue[at] = p.B + blue[up] + blue[left] - blue[both];
                 }
@@ -48,7 +48,7 @@ namespace SpellBrigadeMinimap.Core
                     float n = (x1 - x0 + 1) * (y1 - y0 + 1);
                     int br = (y1 + 1) * sw + x1 + 1, bl = y0 * sw + x1 + 1, tr = (y1 + 1) * sw + x0, tl = y0 * sw + x0;
                     // The box total is br − bl − tr + tl, the usual summed-area difference.
-                    float ar = (sum[br] - sum[bl] - sum[tr] + sum[tl]) / n;
+                    float ar = (red[br] - red[bl] - red[tr] + red[tl]) / n;
                     float ag = (green[br] - green[bl] - green[tr] + green[tl]) / n;
                     float ab = (blue[br] - blue[bl] - blue[tr] + blue[tl]) / n;
 
@@ -240,6 +240,6 @@ namespace SpellBrigadeMinimap.Core
         /// <summary>
         /// The value is rounded to the nearest integer, then clamped into 0..255.
         /// </summary>
-        static byte Byte(float v) { double d = v; return (byte)Math.Max(0, Math.Min(255, (int)System.Math.Round(d))); }
+        static byte Byte(float v) { return (byte)Math.Max(0, Math.Min(255, (int)Math.Round(v))); }
     }
 }

@@ -168,10 +168,10 @@ namespace SpellBrigadeMinimap.Core
             double mean = sum / n;
             // Rounding can make the variance slightly negative. The clamp keeps Sqrt from
             // returning NaN.
-            double var = Math.Max(0, sum2 / n - mean * mean);
-            return new ChannelStats((float)mean, (float)Math.Sqrt(var));
+            double variance = Math.Max(0, sum2 / n - mean * mean);
+            return new ChannelStats((float)mean, (float)Math.Sqrt(variance));
         }
 
-        static byte Byte(float v) { double d = v; return (byte)Math.Max(0, Math.Min(255, (int)Math.Round(d))); }
+        static byte Byte(float v) { return (byte)Math.Max(0, Math.Min(255, (int)Math.Round(v))); }
     }
 }

@@ -39,11 +39,11 @@ namespace SpellBrigadeMinimap.Core
             float[] v = shape == EnemyShape.Triangle ? TriangleUnit : shape == EnemyShape.Square ? SquareUnit : StarUnit;
             // The test runs in unit space, so grow is scaled by r. For example, r = 8 and grow = 2
             // give 0.25. r must be nonzero.
-            float ux = dx / r, uy = dy / r, shrink = grow / r;
+            float ux = dx / r, uy = dy / r, unitGrow = grow / r;
             if (InPolygon(v, ux, uy)) return true;
             // Points within the grown distance of an edge count. This rounds the border at the
             // corners.
-            return shrink > 0f && DistanceToEdges(v, ux, uy) <= shrink;
+            return unitGrow > 0f && DistanceToEdges(v, ux, uy) <= unitGrow;
         }
 
         /// <summary>

@@ -177,7 +177,7 @@ namespace SpellBrigadeMinimap.Core
                     // Smoothstep of t, where t is 1 for v ≤ 0.15 and 0 for v ≥ 0.6, so the light
                     // is at full strength 0.85 on the low-v side and fades out by the middle.
                     float t = Math.Max(0f, Math.Min(1f, (0.6f - v) / 0.45f));
-                    light = 0.85f * t * t * (3f - 2f * t) * 1f;
+                    light = 0.85f * t * t * (3f - 2f * t);
                 }
                 // Light is laid over shadow: the combined alpha is light + shadow × (1 - light),
                 // and the colour is the rim light scaled by light's share, so shadow-only pixels
@@ -285,8 +285,8 @@ namespace SpellBrigadeMinimap.Core
         {
             // Holes cut from the skull and drawn in the badge's dark colour: the eye sockets have
             // radius 0.085 and sit at u 0.385 and 0.615, v 0.55.
-            float dx = u - 0.385f, ox = u - 0.615f, e = v - 0.55f;
-            if (dx * dx + e * e < 0.085f * 0.085f || ox * ox + e * e < 0.085f * 0.085f)
+            float leftX = u - 0.385f, rightX = u - 0.615f, dy = v - 0.55f;
+            if (leftX * leftX + dy * dy < 0.085f * 0.085f || rightX * rightX + dy * dy < 0.085f * 0.085f)
                 return true; // round eye sockets
             if (InTriangle(u, v, 0.5f, 0.45f, 0.455f, 0.37f, 0.545f, 0.37f))
                 return true; // triangular nose
@@ -314,8 +314,8 @@ namespace SpellBrigadeMinimap.Core
                 if (!clear) return Border;
                 // The eyes are ellipses 0.075 wide by 0.105 tall at (0.38, 0.6) and (0.62, 0.6),
                 // drawn in the border colour.
-                float ex = (u - 0.38f) / 0.075f, dx = (u - 0.62f) / 0.075f, ey = (v - 0.6f) / 0.105f;
-                return ex * ex + ey * ey <= 1f || dx * dx + ey * ey <= 1f ? Border : Rgba.White;
+                float leftX = (u - 0.38f) / 0.075f, rightX = (u - 0.62f) / 0.075f, ey = (v - 0.6f) / 0.105f;
+                return leftX * leftX + ey * ey <= 1f || rightX * rightX + ey * ey <= 1f ? Border : Rgba.White;
             });
         }
         /// <summary>
@@ -325,8 +325,8 @@ namespace SpellBrigadeMinimap.Core
         static bool InGhost(float u, float v)
         {
             if (u < 0.16f || u > 0.84f) return false;
-            float dx = u - 0.5f, dy2 = v - GlyphInner;
-            if (v >= GlyphInner) return dx * dx + dy2 * dy2 <= 0.34f * 0.34f;  // round head
+            float dx = u - 0.5f, dy = v - GlyphInner;
+            if (v >= GlyphInner) return dx * dx + dy * dy <= 0.34f * 0.34f;  // round head
             if (v >= 0.20f) return true;                                      // body
             // t runs from 0 to 3 across the width and f is its fractional part, so the sine makes
             // three arches. At u ≈ 0.273, t = 0.5 and the hem dips to v 0.06; where the arches
@@ -582,8 +582,8 @@ namespace SpellBrigadeMinimap.Core
         {
             // The palm is an ellipse at (0.5, 0.34) with radii 0.23 and 0.19; the toes are four
             // circles of radius 0.11 in an arc at higher v.
-            float b = (u - 0.5f) / 0.23f, vv = (v - 0.34f) / 0.19f; // the palm
-            if (b * b + vv * vv <= 1f) return true;
+            float rx = (u - 0.5f) / 0.23f, ry = (v - 0.34f) / 0.19f; // the palm
+            if (rx * rx + ry * ry <= 1f) return true;
             return Dist(u, v, 0.25f, 0.6f) < 0.11f || Dist(u, v, 0.41f, 0.75f) < 0.11f               // four toes
                 || Dist(u, v, 0.59f, 0.75f) < 0.11f || Dist(u, v, 0.75f, 0.6f) < 0.11f;
         }
