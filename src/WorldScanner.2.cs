@@ -85,7 +85,7 @@ internal sealed class WorldScanner
     /// Used until the first ResetRun, which rebuilds it from the settings. The arguments sit where
     /// ResetRun passes the big and heavy health factors and the swarm size.
     /// </summary>
-    EnemyRanker ranker = new(3f, 8f, 5);
+    EnemyRanker ranker = new(3f, 8f, SwarmMinCount);
     sealed class EnemyTypeInfo
     {
         public int Type;
@@ -670,8 +670,8 @@ internal sealed class WorldScanner
             if (orderObjective != null && !orderLogged)
             {
                 orderLogged = true;
-                Il2CppSystem.Collections.Generic.List<OrderObjectiveInteractable> l = orderObjective.interactableObjects;
-                Mod.Log.LogInfo($"Order objective found with {(l == null ? 0 : l.Count)} mushrooms.");
+                Il2CppSystem.Collections.Generic.List<OrderObjectiveInteractable> list = orderObjective.interactableObjects;
+                Mod.Log.LogInfo($"Order objective found with {(list == null ? 0 : list.Count)} mushrooms.");
             }
         }
 
@@ -712,7 +712,7 @@ internal sealed class WorldScanner
     {
         Features.Clear();
 
-        int portals = 0, open = 0;
+        int portalCount = 0, openCount = 0;
 
         try
         {
@@ -763,15 +763,15 @@ internal sealed class WorldScanner
         {
             Vector3 wp = portal.transform.position;
             Features.Add(new FeatureDot { Pos = new Vector2(wp.x, wp.z), Kind = FeatureKind.Portal, Active = isOpen });
-            portals++;
+            portalCount++;
             if (isOpen)
             {
-                open++;
+                openCount++;
             }
         }
 
         // The geysers counted for the log.
-        int geysersInRegions = geysers.Count;
+        int geyserCount = geysers.Count;
 
         // A portal is open when the orchestrator lists its index as active and it isn't closing;
         // without an orchestrator's list, every portal found counts as open.
@@ -832,10 +832,10 @@ internal sealed class WorldScanner
         }
 
         // Logged once per run, and only after something has been found.
-        if (!featuresLogged && (geysersInRegions > 0 || portals > 0 || tornadoTransforms.Count > 0))
+        if (!featuresLogged && (geyserCount > 0 || portalCount > 0 || tornadoTransforms.Count > 0))
         {
             featuresLogged = true;
-            Mod.Log.LogInfo($"Map features: {geysersInRegions} geysers, {portals} portals ({open} open), {tornadoTransforms.Count} tornadoes.");
+            Mod.Log.LogInfo($"Map features: {geyserCount} geysers, {portalCount} portals ({openCount} open), {tornadoTransforms.Count} tornadoes.");
         }
     }
 

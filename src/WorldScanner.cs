@@ -60,7 +60,7 @@ namespace SpellBrigadeMinimap
         public readonly List<EnemyDot> Enemies = new List<EnemyDot>();
         public readonly List<Poi> Pois = new List<Poi>();
 
-        // Contents: what this level's elites are made of, read off the run's own elite groups.
+        // What this level's elites are made of, read off the run's own elite groups.
         readonly HashSet<int> eliteTypes = new HashSet<int>();
         /// <summary>
         /// Shared with the pointer scan: it is scanned first, then asked whether each objective
@@ -406,10 +406,10 @@ namespace SpellBrigadeMinimap
                 {
                     var g = groups[i];
                     if (g == null) continue;
-                    var w = g.weightedEnemies;
-                    if (w != null) for (int j = 0; j < w.Count; j++) if (w[j] != null) eliteTypes.Add((int)w[j].Enemy);
-                    var a = g.weightedEnemiesAfterFirstCycle;
-                    if (a != null) for (int j = 0; j < a.Count; j++) if (a[j] != null) eliteTypes.Add((int)a[j].Enemy);
+                    var weighted = g.weightedEnemies;
+                    if (weighted != null) for (int j = 0; j < weighted.Count; j++) if (weighted[j] != null) eliteTypes.Add((int)weighted[j].Enemy);
+                    var afterFirstCycle = g.weightedEnemiesAfterFirstCycle;
+                    if (afterFirstCycle != null) for (int j = 0; j < afterFirstCycle.Count; j++) if (afterFirstCycle[j] != null) eliteTypes.Add((int)afterFirstCycle[j].Enemy);
                 }
             }
             catch (Exception e) { LogOnce.Error("reading elite enemy types", e); }
@@ -1074,13 +1074,13 @@ namespace SpellBrigadeMinimap
 
                 // Records the circle as seen and makes or updates its entry. An existing entry
                 // keeps its timing stamps, and only its index is overwritten.
-                void Track(MagicCircle o, int index)
+                void Track(MagicCircle circle, int index)
                 {
                     // A circle whose scene is not valid is skipped before it is marked seen, so a
                     // tracked one in that state is pruned below.
-                    if (o == null || !o.gameObject.scene.IsValid()) return; // not in this level (or gone)
-                    seen.Add(o.Pointer);
-                    if (!ritualCircles.TryGetValue(o.Pointer, out var rec)) ritualCircles[o.Pointer] = rec = new TrackedCircle { Circle = o };
+                    if (circle == null || !circle.gameObject.scene.IsValid()) return; // not in this level (or gone)
+                    seen.Add(circle.Pointer);
+                    if (!ritualCircles.TryGetValue(circle.Pointer, out var rec)) ritualCircles[circle.Pointer] = rec = new TrackedCircle { Circle = circle };
                     // -1 for one not reachable through a controller's array
                     rec.Index = index;
                 }
@@ -1174,7 +1174,7 @@ namespace SpellBrigadeMinimap
             if (ritualCircles.Count == 0) return;
 
             float now = UnityEngine.Time.time;
-            int glyphsWorking = 0;
+            int glyphsCharging = 0;
             foreach (var e in ritualCircles.Values)
             {
                 try
@@ -1191,7 +1191,7 @@ namespace SpellBrigadeMinimap
                     else if (e.WorkingSince < 0f) e.WorkingSince = now;
                     // Counts circles that are on but not applying their effect; the idle rule and
                     // the log below use this count.
-                    if (active && !processing) glyphsWorking++;
+                    if (active && !processing) glyphsCharging++;
 
                     // NaN means there is no timing for this circle, either because it is inactive
                     // or because the matching duration is not positive.
@@ -1239,7 +1239,7 @@ namespace SpellBrigadeMinimap
 
             // When nearly every circle is switched on without working, they are shown resting
             // rather than charging.
-            if (glyphsWorking > 1 && glyphsWorking >= ritualCircles.Count - 1)
+            if (glyphsCharging > 1 && glyphsCharging >= ritualCircles.Count - 1)
                 for (int i = 0; i < RitualCircles.Count; i++)
                 {
                     var r = RitualCircles[i];
@@ -1251,7 +1251,7 @@ namespace SpellBrigadeMinimap
             if (!circlesLogged)
             {
                 circlesLogged = true;
-                Mod.Log.LogInfo($"Glyphs: {ritualCircles.Count} in the level at {RitualCircles.Count} spots, {glyphsWorking} switched on and not working.");
+                Mod.Log.LogInfo($"Glyphs: {ritualCircles.Count} in the level at {RitualCircles.Count} spots, {glyphsCharging} switched on and not working.");
             }
             LogGlyphDetails(now);
         }
@@ -1335,7 +1335,7 @@ namespace SpellBrigadeMinimap
         {
             // Each source has its own try, so one that throws falls through to the next; the
             // transform is the last resort.
-            try { var col = c.circleCollider; if (col != null) { var b = col.bounds; return b.center; } } catch { }
+            try { var col = c.circleCollider; if (col != null) return col.bounds.center; } catch { }
             try { var bv = c.baseVisual; if (bv != null) return bv.transform.position; } catch { }
             return c.transform.position;
         }
@@ -1441,10 +1441,10 @@ namespace SpellBrigadeMinimap
             // Answers, false ones included, are cached per target transform until the cache passes
             // 1024 entries or the run resets.
             var ptr = target.Pointer;
-            if (pieceObjectTargets.TryGetValue(ptr, out var seen)) return seen;
+            if (pieceObjectTargets.TryGetValue(ptr, out var isPiece)) return isPiece;
             try
             {
-                seen = target.GetComponentInParent<Collectable>() != null
+                isPiece = target.GetComponentInParent<Collectable>() != null
                     || target.GetComponentInParent<HerdingTarget>() != null
                     || target.GetComponentInParent<PushObjectivePushable>() != null
                     || target.GetComponentInParent<PetrifiedEnemy>() != null;
@@ -1452,11 +1452,11 @@ namespace SpellBrigadeMinimap
             catch (Exception e)
             {
                 LogOnce.Error("checking whether a pointer is on an objective piece", e);
-                seen = false;
+                isPiece = false;
             }
             if (pieceObjectTargets.Count > 1024) pieceObjectTargets.Clear();
-            pieceObjectTargets[ptr] = seen;
-            return seen;
+            pieceObjectTargets[ptr] = isPiece;
+            return isPiece;
         }
 
         /// <summary>
@@ -1497,8 +1497,8 @@ namespace SpellBrigadeMinimap
         {
             // Rounded to whole units, 28 bits per axis, with bit 63 set to keep it apart from
             // network ids and clear of the kind tag in KindKeyOf.
-            ulong x = (ulong)((long)Math.Round((double)p.x) & 0x0FFFFFFF);
-            ulong z = (ulong)((long)Math.Round((double)p.z) & 0x0FFFFFFF);
+            ulong x = (ulong)((long)Math.Round(p.x) & 0x0FFFFFFF);
+            ulong z = (ulong)((long)Math.Round(p.z) & 0x0FFFFFFF);
             return 0x8000000000000000 | (x << 28) | z;
         }
 
