@@ -423,7 +423,7 @@ internal sealed class MinimapView
                 }
                 else
                 {
-                    DrawPoint(crosshair, Color.white, p, BossSize, half, clamp: true);
+                    DrawPoint(crosshair, Color.white, p, CrosshairSize, half, clamp: true);
                 }
             }
         }
@@ -446,7 +446,7 @@ internal sealed class MinimapView
             {
                 // Downed teammates draw as a 16-unit ghost, and the rest as a 13-unit disc.
                 DrawPoint(player.Ghost ? ghost : disc, player.Color,
-                    MapMath.WorldToPanel(view, player.Pos), player.Ghost ? 16 : 13, half, clamp: true);
+                    MapMath.WorldToPanel(view, player.Pos), player.Ghost ? GhostSize : 13, half, clamp: true);
             }
         }
 
@@ -661,11 +661,11 @@ internal sealed class MinimapView
             return;
         }
 
-        var icon2 = poi.Sprite != null ? poi.Sprite : diamond;
-        var tint2 = poi.Sprite != null ? poi.Color : KindColor(poi.Kind);
+        var marker = poi.Sprite != null ? poi.Sprite : diamond;
+        var tintColor = poi.Sprite != null ? poi.Color : KindColor(poi.Kind);
         // Boss POIs draw at 24 units and everything else at 20.
-        float size2 = poi.Kind == PoiKind.Boss ? 24 : 20;
-        DrawPoint(icon2, tint2, p, size2, view.HalfSize, poi.ClampToEdge);
+        float markerSize = poi.Kind == PoiKind.Boss ? 24 : 20;
+        DrawPoint(marker, tintColor, p, markerSize, view.HalfSize, poi.ClampToEdge);
     }
 
     private void DrawPieces(ObjectivePieces objective, MapView view, ObjectiveDiscovery discovery)
@@ -800,7 +800,7 @@ internal sealed class MinimapView
                 return done ? ObjectiveBlue : PushYellow;
             case PieceKind.Herd:
                 // Finished herd pieces keep their blue at 45% alpha.
-                return done ? WithAlpha(ObjectiveBlue, 0.45f) : ObjectiveBlue;
+                return done ? WithAlpha(ObjectiveBlue, DoneAlpha) : ObjectiveBlue;
             case PieceKind.Statue:
                 // The statue's own art keeps its colors with no tint over it.
                 return Color.white;
@@ -913,7 +913,7 @@ internal sealed class MinimapView
         int width = Mathf.CeilToInt(4 + CounterIcon + 3 + textWidth + 8);
         if (!pills.TryGetValue(width, out var pill))
         {
-            pills[width] = pill = SpriteFactory.ToSprite(ShapeSprites.Pill(width, 18));
+            pills[width] = pill = SpriteFactory.ToSprite(ShapeSprites.Pill(width, (int)CounterHeight));
         }
 
         var center = new Vector2(0, half - 13 - i * (CounterHeight + 4));
@@ -1132,7 +1132,7 @@ internal sealed class MinimapView
         // The round panel sits inside the bezel by 5% of the size, less one, but never under 1.
         // For example, size 200 gives an inset of 9, and size 20 gives max(1, 0) = 1. The square
         // panel only clears the 2-unit frame border.
-        panelInset = round ? Mathf.Max(1, size * 0.05f - 1) : 2;
+        panelInset = round ? Mathf.Max(1, size * 0.05f - 1) : SquareBorder;
         UiBuilder.Stretch(panel, panelInset);
 
         bool right = corner == ScreenCorner.TopRight || corner == ScreenCorner.BottomRight;
@@ -1250,7 +1250,7 @@ internal sealed class MinimapView
     // The most it will ever lift, as a share of the 1080 reference height.
     private const float MaxHudMoveShare = 0.45f;
     private bool visible = true;
-    private float panelInset = 2;
+    private float panelInset = SquareBorder;
     private float lastSize = -1;
     private float lastMargin = -1;
     private float lastBottomOffset = -1;

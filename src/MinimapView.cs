@@ -108,7 +108,7 @@ internal sealed class MinimapView
     private const float PieceSize = 15f;
     private const float CrosshairSize = 26f;
     private static readonly Color GuideColor = new(0.99f, 0.97f, 0.81f, 0.55f);
-    private static readonly Color DonePiece = new(1f, 1f, 1f, 0.45f);
+    private static readonly Color DonePiece = new(1f, 1f, 1f, DoneAlpha);
     private const float GuideDotSize = 3f;
     /// <summary>
     /// A guide gets distance / 7 steps with the end points left out: a 70-unit gap gives 10 steps
@@ -266,7 +266,7 @@ internal sealed class MinimapView
     /// Starts at the square border width so the constructor can stretch the panel; ApplyLayout sets
     /// it again for the chosen shape.
     /// </summary>
-    private float panelInset = 2f;
+    private float panelInset = SquareBorder;
 
     /// <summary>
     /// Null until SetMap gets a baked map; Render then skips placing the layout.
@@ -529,24 +529,24 @@ internal sealed class MinimapView
         if (cfg.ShowObjectives.Value)
         {
             // The objective zones at their true world size and in their own colour.
-            foreach (var basin in s.Objectives.Zones)
+            foreach (var zone in s.Objectives.Zones)
             {
                 // What the player hasn't seen stays hidden until then.
-                if (cfg.HideUndiscoveredObjectives.Value && !discovery.IsKnown(basin.Key)) continue;
+                if (cfg.HideUndiscoveredObjectives.Value && !discovery.IsKnown(zone.Key)) continue;
 
                 // The zone's tint goes through Warn, so a zone whose timer runs low swaps to the
                 // warning colour.
-                var at = ToUnity(MapMath.WorldToPanel(in view, basin.Center));
-                var tint = Warn(ZoneTint(in basin, s.Objectives), basin.Icon, s.Objectives);
-                if (basin.Box)
+                var at = ToUnity(MapMath.WorldToPanel(in view, zone.Center));
+                var tint = Warn(ZoneTint(in zone, s.Objectives), zone.Icon, s.Objectives);
+                if (zone.Box)
                 {
                     // A box keeps its own size and turn relative to the minimap.
-                    var size = new Vector2(basin.Size.X * scale, basin.Size.Y * scale);
+                    var size = new Vector2(zone.Size.X * scale, zone.Size.Y * scale);
                     // The box's own turn is taken off the map's yaw: yaw 30° and a box turned 10°
                     // draws at 20°.
-                    float angle = yaw - basin.Turn;
+                    float angle = yaw - zone.Turn;
                     // The box's floor shows the goo while there is one, otherwise a plain colour fill.
-                    if (goo.Update(s.Objectives.CleanZone, in basin, now) && goo.Sprite != null)
+                    if (goo.Update(s.Objectives.CleanZone, in zone, now) && goo.Sprite != null)
                     {
                         zones.Place(goo.Sprite, WithAlpha(Color.Lerp(tint, Color.white, GooLighten), GooAlpha),
                             at, size, angle);
@@ -559,11 +559,11 @@ internal sealed class MinimapView
                 else
                 {
                     // The sacrifice circle gets a stronger fill.
-                    float fill = basin.Icon == "ui_ping_objective_sacrifice" ? SacrificeFillAlpha : ZoneFillAlpha;
+                    float fill = zone.Icon == "ui_ping_objective_sacrifice" ? SacrificeFillAlpha : ZoneFillAlpha;
                     zones.Place(roundShape, WithAlpha(tint, fill),
-                        at, basin.Radius * 2f * scale);
+                        at, zone.Radius * 2f * scale);
                     zones.Place(ring, WithAlpha(tint, ZoneRingAlpha),
-                        at, basin.Radius * 2f * scale);
+                        at, zone.Radius * 2f * scale);
                 }
             }
         }
@@ -760,7 +760,7 @@ internal sealed class MinimapView
         icons.End();
 
         // The "you are here" arrow points where the player is facing, on screen.
-        ((UnityEngine.Transform)you.rectTransform).localEulerAngles =
+        you.rectTransform.localEulerAngles =
             new UnityEngine.Vector3(0, 0, MapMath.HeadingToPanelAngle(s.Facing, yaw));
     }
 
@@ -849,15 +849,15 @@ internal sealed class MinimapView
         // but there is no reference left to read from it.
         if (poi.Target == null) return;
         // Pickups and health have their own switch.
-        bool cue = poi.Kind == PoiKind.Pickup || poi.Kind == PoiKind.Health;
+        bool isPickup = poi.Kind == PoiKind.Pickup || poi.Kind == PoiKind.Health;
         // Pickups and health answer to ShowPickups, all other kinds to ShowObjectives.
-        if (cue ? !cfg.ShowPickups.Value : !cfg.ShowObjectives.Value) return;
+        if (isPickup ? !cfg.ShowPickups.Value : !cfg.ShowObjectives.Value) return;
 
         // Hide everything the player hasn't seen yet
         var known = discovery.IsKnown(poi.Key);
         // Only objectives and pickups are hidden until discovered; bosses, downed players and
         // dangers always draw.
-        if ((poi.Kind == PoiKind.Objective || cue)
+        if ((poi.Kind == PoiKind.Objective || isPickup)
             && cfg.HideUndiscoveredObjectives.Value && !known) return;
 
         var wp = poi.Target.position;
@@ -900,21 +900,21 @@ internal sealed class MinimapView
             string name = GameIcons.NameOf(poi.Sprite);
 
             // The petrified-enemies POI shows the statue icon in plain white.
-            bool binding = name == "ui_ping_objective_petrifiedenemies";
-            var icon = binding ? GameIcons.Statue() : poi.WhiteSprite;
-            // With no icon, the objective falls through past the cue block to the generic sprite
+            bool petrified = name == "ui_ping_objective_petrifiedenemies";
+            var icon = petrified ? GameIcons.Statue() : poi.WhiteSprite;
+            // With no icon, the objective falls through past the pickup block to the generic sprite
             // or diamond marker.
             if (icon != null)
             {
                 DrawIcon(p, ObjectiveIconSize, view.HalfSize,
-                    Warn(binding ? UnityEngine.Color.white : ObjectiveTint(name, o), name, o), icon,
+                    Warn(petrified ? UnityEngine.Color.white : ObjectiveTint(name, o), name, o), icon,
                     poi.ClampToEdge);
                 return;
             }
         }
 
         // Pickups and health: a badge with the tinted sprite.
-        if (cue)
+        if (isPickup)
         {
             // Shown only while on the map, at a fixed size.
             if (!(round ? MapMath.IsInsideCircle(p, view.HalfSize) : MapMath.IsInside(p, view.HalfSize)))
@@ -938,7 +938,7 @@ internal sealed class MinimapView
         // The fallback diamond takes the kind colour, since a POI without a sprite has no colour
         // of its own either.
         var tintColor = poi.Sprite != null ? poi.Color : KindColor(poi.Kind);
-        float markerSize = poi.Kind == PoiKind.Boss ? 24f : GlyphIconSize;
+        float markerSize = poi.Kind == PoiKind.Boss ? 24f : 20f;
         DrawPoint(marker, tintColor, p, markerSize, view.HalfSize, poi.ClampToEdge);
     }
 
@@ -1017,14 +1017,14 @@ internal sealed class MinimapView
     // Objective zones carry the game's own icon in the middle; zones without one get none.
     private void DrawZoneIcons(ObjectivePieces o, in MapView view, ObjectiveDiscovery discovery)
     {
-        foreach (var v in o.Zones)
+        foreach (var zone in o.Zones)
         {
-            if (cfg.HideUndiscoveredObjectives.Value && !discovery.IsKnown(v.Key)) continue;
+            if (cfg.HideUndiscoveredObjectives.Value && !discovery.IsKnown(zone.Key)) continue;
 
-            var sprite = GameIcons.White(v.Icon);
+            var sprite = GameIcons.White(zone.Icon);
             if (sprite == null) continue;
-            DrawIcon(MapMath.WorldToPanel(in view, v.Center), ZoneIconSize,
-                view.HalfSize, Warn(ZoneTint(in v, o), v.Icon, o), sprite, pin: true);
+            DrawIcon(MapMath.WorldToPanel(in view, zone.Center), ZoneIconSize,
+                view.HalfSize, Warn(ZoneTint(in zone, o), zone.Icon, o), sprite, pin: true);
         }
     }
 
@@ -1035,13 +1035,13 @@ internal sealed class MinimapView
     private bool CoveredByZone(ObjectivePieces o, UnityEngine.Vector3 w, ObjectiveDiscovery discovery)
     {
         // Only zones with a white icon that would actually be drawn can cover a POI.
-        foreach (var v in o.Zones)
+        foreach (var zone in o.Zones)
         {
-            float dx = w.x - v.Center.X, dz = w.z - v.Center.Y;
+            float dx = w.x - zone.Center.X, dz = w.z - zone.Center.Y;
             // Only within half the radius counts.
-            if (dx * dx + dz * dz > v.Radius * v.Radius * 0.25f) continue;
-            if (GameIcons.White(v.Icon) == null) continue;   // unknown icon: its own marker stands
-            if (cfg.HideUndiscoveredObjectives.Value && !discovery.IsKnown(v.Key)) continue;
+            if (dx * dx + dz * dz > zone.Radius * zone.Radius * 0.25f) continue;
+            if (GameIcons.White(zone.Icon) == null) continue;   // unknown icon: its own marker stands
+            if (cfg.HideUndiscoveredObjectives.Value && !discovery.IsKnown(zone.Key)) continue;
             return true;
         }
         return false;
