@@ -47,7 +47,7 @@ static class GlyphColors
         retries[kind] = (spent.Tries + 1, now + RetrySeconds);
 
         Color? found = null;
-        var foundYellow = 0f;
+        var bestSaturation = 0f;
         string via = null;
         try
         {
@@ -74,9 +74,9 @@ static class GlyphColors
                     // Example: (0.2, 0.1, 0) has a peak of 0.2 and becomes (1, 0.5, 0) with
                     // saturation 1, which beats any earlier pick. Grey (0.5, 0.5, 0.5) becomes
                     // white with saturation 0 and is skipped.
-                    if (saturation < MinSaturation || saturation <= foundYellow) continue;
+                    if (saturation < MinSaturation || saturation <= bestSaturation) continue;
 
-                    foundYellow = saturation;
+                    bestSaturation = saturation;
                     found = colour;
                     via = $"{renderer.name}/{material.name}.{name}";
                 }

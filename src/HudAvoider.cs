@@ -318,8 +318,8 @@ internal sealed class HudAvoider
             }
             // With the map in a bottom corner, pieces centred above its centre are skipped;
             // otherwise those centred below are.
-            bool above = bottomCorner ? box.CenterY > home.CenterY : box.CenterY < home.CenterY;
-            if (above)
+            bool inward = bottomCorner ? box.CenterY > home.CenterY : box.CenterY < home.CenterY;
+            if (inward)
             {
                 continue;
             }

@@ -26,8 +26,8 @@ namespace SpellBrigadeMinimap
         private readonly HashSet<nint> known = new HashSet<nint>();
         private readonly bool appearsMidRun;
         /// <summary>
-        /// Hooked is not set anywhere shown. Broken and Trusted are set by a check search and are
-        /// not cleared by NewRun.
+        /// Hooked is set by Spawned once the kind's Awake is patched. Broken and Trusted are set by a
+        /// check search (Trusted also by Spawned) and are not cleared by NewRun.
         /// </summary>
         public bool Hooked, Broken, Trusted;
         public int Searches { get; private set; }
@@ -93,8 +93,8 @@ namespace SpellBrigadeMinimap
         public void Active(float now, float fallbackSeconds, List<T> into)
         {
             into.Clear();
-            var a = All(now, fallbackSeconds);
-            for (int i = 0; i < a.Count; i++) try { if (a[i].isActiveAndEnabled) into.Add(a[i]); } catch { }
+            var all = All(now, fallbackSeconds);
+            for (int i = 0; i < all.Count; i++) try { if (all[i].isActiveAndEnabled) into.Add(all[i]); } catch { }
         }
 
         private void Search(bool checking)

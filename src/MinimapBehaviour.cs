@@ -85,8 +85,8 @@ public partial class MinimapBehaviour : MonoBehaviour
         if (!spawnPoint.HasValue && now >= nextSpawnPointSearch)
         {
             nextSpawnPointSearch = now + SpawnPointRetrySeconds;
-            var obj = UnityEngine.Object.FindObjectOfType<ObjectiveSpawnPoint>();
-            if (obj != null) spawnPoint = obj.transform.position;
+            var found = UnityEngine.Object.FindObjectOfType<ObjectiveSpawnPoint>();
+            if (found != null) spawnPoint = found.transform.position;
         }
         // While nothing has been found, point is Vector3.zero and the method returns false.
         point = spawnPoint.GetValueOrDefault();
@@ -172,8 +172,8 @@ public partial class MinimapBehaviour : MonoBehaviour
         // Names are matched case-insensitively against the Input System Key enum, so "m" and "M"
         // both mean Key.M. Empty, unknown or None names never count as pressed.
         if (string.IsNullOrEmpty(keyName) || !Enum.TryParse<Key>(keyName, true, out var key) || key == Key.None) return false;
-        var ctrl = kb[key];
-        return ctrl != null && ctrl.wasPressedThisFrame;
+        var control = kb[key];
+        return control != null && control.wasPressedThisFrame;
     }
 
     private static float CameraYaw()

@@ -112,14 +112,14 @@ internal sealed class MoreEventsBridge
         Type marker = asm.GetType("MoreEvents.Marker");
         // Public, private, static and instance fields all match, so visibility changes don't
         // matter.
-        const BindingFlags any_f = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        current = net?.GetField("Current", any_f);
-        markers = state?.GetField("Markers", any_f);
-        kind = marker?.GetField("Kind", any_f);
-        pos = marker?.GetField("Pos", any_f);
-        radius = marker?.GetField("Radius", any_f);
-        netId = marker?.GetField("NetId", any_f);
-        color = marker?.GetField("Color", any_f);
+        const BindingFlags anyField = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        current = net?.GetField("Current", anyField);
+        markers = state?.GetField("Markers", anyField);
+        kind = marker?.GetField("Kind", anyField);
+        pos = marker?.GetField("Pos", anyField);
+        radius = marker?.GetField("Radius", anyField);
+        netId = marker?.GetField("NetId", anyField);
+        color = marker?.GetField("Color", anyField);
 
         // All seven fields are required; one missing turns off every event marker.
         available = current != null && markers != null && kind != null && pos != null

@@ -509,7 +509,7 @@ internal sealed class NavMeshMapper
         bool[]? band = null;
         if (Mod.Settings.TrimOutsideArena.Value)
         {
-            band = ArenaFinder.FindOuterBand(_flood!, ArenaSealRadius, out float share, solid, 4000);
+            band = ArenaFinder.FindOuterBand(_flood!, ArenaSealRadius, out float share, solid, ArenaFinder.DefaultMinArenaCells);
             Mod.Log.LogInfo(band is null
                 ? $"No enclosing arena wall found (arena would keep {share:P0}); showing all of the NavMesh."
                 : $"Arena walls found: keeping {share:P0} of the NavMesh, the rest is beyond the walls.");
@@ -836,11 +836,11 @@ internal sealed class NavMeshMapper
         float cx = view.Width * 0.5f;
         float cy = view.Height * 0.5f;
         float rMin = view.Height * 0.25f;
-        float mx = view.Width * 0.04f;
-        float my = view.Height * 0.04f;
+        float marginX = view.Width * 0.04f;
+        float marginY = view.Height * 0.04f;
         return (x, y) =>
         {
-            if (x < mx || x > view.Width - mx || y < my || y > view.Height - my)
+            if (x < marginX || x > view.Width - marginX || y < marginY || y > view.Height - marginY)
             {
                 return false;
             }
@@ -854,10 +854,10 @@ internal sealed class NavMeshMapper
             }
 
             Rgba p = view.GetPixel(x, y);
-            int mx3 = Math.Max(p.R, Math.Max(p.G, p.B));
-            int mn3 = Math.Min(p.R, Math.Min(p.G, p.B));
+            int maxChannel = Math.Max(p.R, Math.Max(p.G, p.B));
+            int minChannel = Math.Min(p.R, Math.Min(p.G, p.B));
             // A pixel is kept when its channels spread by at most 110 and none exceeds 235.
-            return mx3 - mn3 <= 110 && mx3 <= 235;
+            return maxChannel - minChannel <= 110 && maxChannel <= 235;
         };
     }
 

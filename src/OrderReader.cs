@@ -46,11 +46,9 @@ internal static class OrderReader
             return false;
         }
 
-        Il2CppSystem.Collections.Generic.List<int> seqList = seq;
-
-        for (int i = 0; i < seqList.Count; i++)
+        for (int i = 0; i < seq.Count; i++)
         {
-            order.Add(seqList[i]);
+            order.Add(seq[i]);
         }
 
         // Simon Says fixes the whole sequence up front: shown all along, which step is next in the position.

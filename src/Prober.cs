@@ -184,7 +184,7 @@ namespace SpellBrigadeMinimap
     /// <summary>
     /// The scenery of the mapped area, found by what each renderer is made of, what it is
     /// named, how tall it is and whether it has a solid collider; tints come from
-    /// <see cref="SceneryCatalog"/>-style word:color entries.
+    /// <see cref="MinimapConfig.TintKeywords"/>-style word:color entries.
     /// </summary>
     internal sealed class SceneryScan
     {
@@ -328,14 +328,14 @@ namespace SpellBrigadeMinimap
                 string hex = bits.Length == 2 ? bits[1].Trim().TrimStart('#') : "";
                 // A leading '#' is allowed. Exactly six hex digits are needed, so the parsed value
                 // fits in 24 bits and is never negative.
-                if (word.Length == 0 || hex.Length != 6 || !int.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out int v))
+                if (word.Length == 0 || hex.Length != 6 || !int.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out int rgb))
                 {
                     Mod.Log.LogWarning($"Ignoring tint '{part.Trim()}' (expected word:RRGGBB).");
                     continue;
                 }
                 // The bytes come from the top, middle and low eight bits. For example, AB8DC7
                 // gives red AB, green 8D and blue C7, fully opaque.
-                yield return new TintGroup { Word = word, Color = new Core.Rgba((byte)(v >> 16), (byte)(v >> 8), (byte)v, 255) };
+                yield return new TintGroup { Word = word, Color = new Core.Rgba((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, 255) };
             }
         }
 

@@ -62,7 +62,7 @@ namespace SpellBrigadeMinimap
                 string mat = NameOf(r.sharedMaterial), mesh = NameOf(r.GetComponent<MeshFilter>()?.sharedMesh),
                        obj = Simplify(r.gameObject.name);
                 string kind = "";
-                Collider c0 = null;
+                Collider collider = null;
                 // Effects are checked first, so an effect is never solid or tinted.
                 if (Matches(EffectWords, mat, mesh, obj))
                 {
@@ -74,7 +74,7 @@ namespace SpellBrigadeMinimap
                     if (b.size.y >= MinSolidHeight && !Matches(NeverSolidWords, mat, mesh, obj))
                     {
                         if (Matches(keys, mat, mesh, obj)) kind = "SOLID";
-                        else if ((c0 = SolidCollider(r.gameObject)) != null) kind = "SOLID"; // not a keyword, but it stops walking
+                        else if ((collider = SolidCollider(r.gameObject)) != null) kind = "SOLID"; // not a keyword, but it stops walking
                         if (kind == "SOLID") scan.Solid.Add(r);
                     }
                     // Tints apply to solid and non-solid renderers alike. The first matching group
@@ -92,14 +92,14 @@ namespace SpellBrigadeMinimap
                 {
                     // The report repeats the collider lookup for rows the solid test skipped,
                     // effects included.
-                    c0 = c0 ?? SolidCollider(r.gameObject);
+                    collider = collider ?? SolidCollider(r.gameObject);
                     // Rows group by material, mesh and object name. Kind, layer and collider come
                     // from the first renderer seen with that key.
                     string keyName = $"{mat} | {mesh} | {obj}";
                     if (!tally.TryGetValue(keyName, out Row row))
                         tally[keyName] = row = new Row {
                             Layer = r.gameObject.layer, Kind = kind,
-                            Collider = c0 == null ? "-" : $"{((Il2CppSystem.Type)c0.GetIl2CppType()).Name}@{c0.gameObject.layer}" };
+                            Collider = collider == null ? "-" : $"{collider.GetIl2CppType().Name}@{collider.gameObject.layer}" };
                     row.Count++;
                     // Footprint adds each bounds' x by z, so overlapping pieces are counted twice.
                     row.Area += b.size.x * b.size.z;
