@@ -51,9 +51,3 @@ namespace UnityEngine.InputSystem.Controls
         public KeyControl(Key key) : base(key) { }
     }
 }
-
-namespace UnityEngine.InputSystem.LowLevel
-{
-    /// <summary>Only here so the namespace the plug-in opens exists; nothing in it is used.</summary>
-    public enum KeyboardStateFlags { }
-}
