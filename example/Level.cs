@@ -158,7 +158,7 @@ public sealed class Level
         players.PlayerDisplayInfos[2] = new PlayerDisplayInfo { Color = new Color(0.9f, 0.8f, 0.2f) };
     }
 
-    /// <summary>A swarm of ten, a big, a heavy, an elite and a boss.</summary>
+    /// <summary>One enemy of the given type and health, listed in Enemy.AllEnemies.</summary>
     public static Enemy AddEnemy(Level level, EnemyType type, float health, Vector3 at, bool boss = false)
     {
         var enemy = Make<Enemy>(type.ToString(), at);
@@ -171,6 +171,7 @@ public sealed class Level
         return enemy;
     }
 
+    /// <summary>A swarm of ten, a big, a heavy, an elite and a boss.</summary>
     private static void BuildEnemies(Level level)
     {
         // A type of its own for each rank: the plug-in reads health once per type and counts

@@ -23,7 +23,7 @@ public class MarkersLayoutTests
 
     private static List<Image> Drawn(string sprite) => Drawn(World.Field<Sprite>(sprite));
 
-    private static Sprite FullGlyph => World.Field<Sprite[]>("glyphStones")[12];
+    private static Sprite FullGlyph => World.Field<Sprite[]>("glyphStones")[Core.ShapeSprites.GlyphBlocks];
 
     private static bool At(Image i, float x, float y) =>
         Vector2.Distance(i.rectTransform.anchoredPosition, new Vector2(x, y)) < 0.1f;

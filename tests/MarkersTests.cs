@@ -48,7 +48,7 @@ public class MarkersTests
         Assert.True(World.Field<PixelBuffer>("dotPixels").GetPixel(132, 76).A > 0);
         Assert.NotNull(At(World.Field<Sprite>("boss"), P(0f, -15f)));
         // The big one the game points at, off the map to the south-west, sits on the rim.
-        var pinned = Assert.Single(Drawn(), i => i.sprite == World.Field<Sprite[]>("enemyMarks")[1]);
+        var pinned = Assert.Single(Drawn(), i => i.sprite == World.Field<Sprite[]>("enemyMarks")[(int)EnemyShape.Triangle]);
         Assert.InRange(pinned.rectTransform.anchoredPosition.magnitude, 75f, 100f);
 
         w.Set(World.Settings.ShowEnemies, false);
@@ -76,7 +76,7 @@ public class MarkersTests
         using var w = new World();
         w.Frames(60);
         Assert.NotNull(At(World.Field<Sprite>("ring"), P(10f, 10f), "Zones"));
-        var crate = World.Field<Sprite[]>("pieceSprites")[1];
+        var crate = World.Field<Sprite[]>("pieceSprites")[(int)PieceKind.Crate];
         for (int i = 0; i < 3; i++) Assert.NotNull(At(crate, P(4f + 3f * i, -4f)));
         // Guides: dots from each crate toward the zone.
         Assert.Contains(Drawn(), i => i.sprite == World.Field<Sprite>("disc") && i.rectTransform.sizeDelta.x == 3f);
@@ -152,7 +152,7 @@ public class MarkersTests
         piece.position = new Vector3(4f, 0f, -20f);
         var health = UnityEngine.Object.FindObjectsOfType<Transform>().Single(t => t.name == "HealthPickup");
         PointerAt(piece).wasShown = PointerAt(health).wasShown = false;
-        var crate = World.Field<Sprite[]>("pieceSprites")[1];
+        var crate = World.Field<Sprite[]>("pieceSprites")[(int)PieceKind.Crate];
         var ring = World.Field<Sprite>("badgeRing");
 
         w.Set(World.Settings.HideUndiscoveredObjectives, false);
