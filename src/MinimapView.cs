@@ -319,15 +319,15 @@ internal sealed class MinimapView
         glyphGlows = new Sprite[13];
         glyphFillStones = new Sprite[13];
         glyphFillGlows = new Sprite[13];
-        for (int f = 1; f <= 12; f++)
+        for (int f = 1; f <= ShapeSprites.GlyphBlocks; f++)
         {
             glyphStones[f] = SpriteFactory.ToSprite(ShapeSprites.GlyphStone(64, f));
             glyphGlows[f] = SpriteFactory.ToSprite(ShapeSprites.GlyphGlow(64, f));
             // At level 12 the filling variant is the plain sprite, so a fully charged glyph looks
             // like a full one.
-            glyphFillStones[f] = f == 12
+            glyphFillStones[f] = f == ShapeSprites.GlyphBlocks
                 ? glyphStones[f] : SpriteFactory.ToSprite(ShapeSprites.GlyphStone(64, f, true));
-            glyphFillGlows[f] = f == 12
+            glyphFillGlows[f] = f == ShapeSprites.GlyphBlocks
                 ? glyphGlows[f] : SpriteFactory.ToSprite(ShapeSprites.GlyphGlow(64, f, true));
         }
 
@@ -1461,12 +1461,12 @@ internal sealed class MinimapView
 
         // The fill shown right now: charging climbs toward the cast,
         // working drains toward the end; both come from the countdown on the circle.
-        int stones = 12;
+        int stones = ShapeSprites.GlyphBlocks;
         bool filling = known && c.State == GlyphState.Charging;
         // Charging counts the elapsed time (Duration − TimeLeft) so the stones climb; working
         // counts the time left so they drain. Other states show all 12.
-        if (filling) stones = TimerBlink.StonesLeft(c.Duration - c.TimeLeft, c.Duration, 12);
-        else if (known && c.State == GlyphState.Working) stones = TimerBlink.StonesLeft(c.TimeLeft, c.Duration, 12);
+        if (filling) stones = TimerBlink.StonesLeft(c.Duration - c.TimeLeft, c.Duration, ShapeSprites.GlyphBlocks);
+        else if (known && c.State == GlyphState.Working) stones = TimerBlink.StonesLeft(c.TimeLeft, c.Duration, ShapeSprites.GlyphBlocks);
 
         // Stone, then (for known glyphs) the glow, the boon/harm ring and the glyph's own symbol.
         icons.Place(filling ? glyphFillStones[stones] : glyphStones[stones],

@@ -1230,7 +1230,7 @@ namespace SpellBrigadeMinimap
                         World = p,
                         KindKey = KindKeyOf(KeyOfPosition(p), c.magicCircleType),
                         // The colour the game paints this circle; none while it is switched off.
-                        GameColor = active ? GlyphColors.Of(c) : (UnityEngine.Color?)null,
+                        GameColor = active ? GlyphColors.Of(c) : null,
                         StartsIn = float.NaN,
                     });
                 }
