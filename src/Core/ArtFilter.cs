@@ -61,11 +61,11 @@ namespace SpellBrigadeMinimap.Core
                     float g = excess * excess * (3f - 2f * excess);
                     // A fully green pixel is only pulled toward the mean. A pixel with no green
                     // lead is only pushed away from it by lift.
-                    float avg = g * strength, rest = (1f - g) * lift;
+                    float pull = g * strength, push = (1f - g) * lift;
                     @out.SetPixel(x, y, new Rgba(
-                        Byte(px.R + (ar - px.R) * avg + (px.R - ar) * rest),
-                        Byte(px.G + (ag - px.G) * avg + (px.G - ag) * rest),
-                        Byte(px.B + (ab - px.B) * avg + (px.B - ab) * rest), px.A));
+                        Byte(px.R + (ar - px.R) * pull + (px.R - ar) * push),
+                        Byte(px.G + (ag - px.G) * pull + (px.G - ag) * push),
+                        Byte(px.B + (ab - px.B) * pull + (px.B - ab) * push), px.A));
                 }
             return @out;
         }

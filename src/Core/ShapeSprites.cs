@@ -541,8 +541,8 @@ namespace SpellBrigadeMinimap.Core
             {
                 // Below v 0.42 is the cream stalk; above it is the red cap with three white spots.
                 if (v < 0.42f) return Cream; // the stalk
-                bool hole = Dist(u, v, 0.33f, 0.63f) < 0.07f || Dist(u, v, 0.58f, 0.74f) < BezelShadow || Dist(u, v, 0.72f, GlyphInner) < 0.055f;
-                return hole ? Rgba.White : CapRed;
+                bool spot = Dist(u, v, 0.33f, 0.63f) < 0.07f || Dist(u, v, 0.58f, 0.74f) < BezelShadow || Dist(u, v, 0.72f, GlyphInner) < 0.055f;
+                return spot ? Rgba.White : CapRed;
             }, BezelShadow);
         }
         static bool InMushroom(float u, float v)
@@ -677,8 +677,8 @@ namespace SpellBrigadeMinimap.Core
                 // inside the outline.
                 foreach (float baseV in new[] { PointerDiscRadius, GlyphInner, 0.76f })
                 {
-                    float wv = baseV + (u - 0.5f) * 0.12f; // the strips slant across the funnel
-                    if (System.Math.Abs(v - wv) < 0.022f && System.Math.Abs(u - FunnelCenter(v)) < FunnelHalf(v) * 0.8f)
+                    float stripV = baseV + (u - 0.5f) * 0.12f; // the strips slant across the funnel
+                    if (System.Math.Abs(v - stripV) < 0.022f && System.Math.Abs(u - FunnelCenter(v)) < FunnelHalf(v) * 0.8f)
                         return Border;
                 }
                 return WindGrey;

@@ -108,12 +108,12 @@ namespace SpellBrigadeMinimap.Core
         // over a blocked cell.
         bool CrossesBlocked(Vector3 ground, Vector3 dir, float height, Func<int, int, bool> blocked)
         {
-            // across has a y component of 1 and points back up the ray, so step n lands n/8 of
+            // upRay has a y component of 1 and points back up the ray, so step n lands n/8 of
             // height above the ground point; with height 4 it checks 0.5, 1 and so on up to 4.
-            Vector3 across = -dir / -dir.Y;
+            Vector3 upRay = -dir / -dir.Y;
             for (int n = 1; n <= 8; n++)
             {
-                Vector3 p = ground + across * (height * n / 8f);
+                Vector3 p = ground + upRay * (height * n / 8f);
                 if (Cell(p.X, p.Z, out int cx, out int cy) && blocked(cx, cy)) return true;
             }
             return false;
