@@ -30,7 +30,7 @@ internal sealed class Poi
     public Color Color;
     /// <summary>For objectives: the pillar the objective belongs to.</summary>
     public OrderObjectiveInteractable Pillar;
-    /// <summary>On the map this frame.</summary>
+    /// <summary>The game shows its own screen pointer for it this scan.</summary>
     public bool Shown;
     /// <summary>All-white sprite, for the plain dots.</summary>
     public Sprite WhiteSprite;

@@ -1197,7 +1197,7 @@ namespace SpellBrigadeMinimap
                     // or because the matching duration is not positive.
                     float timeLeft = float.NaN;
                     var cfg = c.magicCircleConfiguration;
-                    float cycle = float.NaN;
+                    float duration = float.NaN;
                     bool charging = active && !processing;
                     if (!charging) e.ChargingSince = -1f;
                     else if (e.ChargingSince < 0f) e.ChargingSince = now;
@@ -1205,12 +1205,12 @@ namespace SpellBrigadeMinimap
                     // time while charging.
                     if (processing && cfg != null && cfg.MagicCircleEffectActiveDuration > 0f)
                     {
-                        cycle = cfg.MagicCircleEffectActiveDuration;
-                        timeLeft = cycle - (now - e.WorkingSince);
+                        duration = cfg.MagicCircleEffectActiveDuration;
+                        timeLeft = duration - (now - e.WorkingSince);
                     }
                     else if (charging && c.chargeTime > 0f)
                     {
-                        cycle = c.chargeTime;
+                        duration = c.chargeTime;
                         timeLeft = c.chargeTime - (now - e.ChargingSince);
                     }
 
@@ -1225,7 +1225,7 @@ namespace SpellBrigadeMinimap
                         Radius = c.CalculateWorldRadius(),
                         Type = c.magicCircleType, State = state,
                         TimeLeft = timeLeft,
-                        Duration = cycle,
+                        Duration = duration,
                         Key = KeyOfPosition(p),
                         World = p,
                         KindKey = KindKeyOf(KeyOfPosition(p), c.magicCircleType),
