@@ -99,8 +99,8 @@ internal sealed class MinimapView
     // The red timer-warning tint.
     private static readonly Color WarningColor = new(1f, 0.22f, 0.16f, 1f);
     /// <summary>
-    /// Used only by DrawGameFontCounter and EnsureCounterTexts; the pixel-font path takes its
-    /// height from the rendered sprite.
+    /// Used only by DrawGameFontCounter; the pixel-font path takes its height from the rendered
+    /// sprite.
     /// </summary>
     private const float CounterHeight = 18f;
     private const float CounterFontSize = 15f;
@@ -1161,8 +1161,8 @@ internal sealed class MinimapView
             var at = new UnityEngine.Vector2(0f, half - 12f - i * (height + 4f));
             icons.Place(sprite, UnityEngine.Color.white, at, new UnityEngine.Vector2(width, height));
             // The icon sits inside the left padding, 8 units in from the pill's left edge.
-            var icon = at + new UnityEngine.Vector2(-width * 0.5f + CounterPadLeft + 2f, 0f);
-            PlaceCounterIcon(icon, height - 2f, count.Kind, o);
+            var iconAt = at + new UnityEngine.Vector2(-width * 0.5f + CounterPadLeft + 2f, 0f);
+            PlaceCounterIcon(iconAt, height - 2f, count.Kind, o);
         }
     }
 
@@ -1281,16 +1281,15 @@ internal sealed class MinimapView
         out UnityEngine.Vector2 iconAt, out UnityEngine.Vector2 arrowAt, out float angle)
     {
         System.Numerics.Vector2 at, toward;
-        float toAngle;
         if (round)
         {
             MapMath.ClampToCircle(p, half, size * 0.5f + 8f, out at, out angle);
-            MapMath.ClampToCircle(p, half, 5f, out toward, out toAngle);
+            MapMath.ClampToCircle(p, half, 5f, out toward, out _);
         }
         else
         {
             MapMath.ClampToEdge(p, half, size * 0.5f + 8f, out at, out angle);
-            MapMath.ClampToEdge(p, half, 5f, out toward, out toAngle);
+            MapMath.ClampToEdge(p, half, 5f, out toward, out _);
         }
         iconAt = ToUnity(at);
         arrowAt = ToUnity(toward);
@@ -1479,15 +1478,15 @@ internal sealed class MinimapView
             at, size * 1.12f);
         // The symbol gets 0.56 of the size, 11.2 units for 20, fitted at 1.15 times that; the
         // fallback kind sprite uses 0.85 of it.
-        float mark = size * 0.56f;
+        float symbolSize = size * 0.56f;
         var sprite = GlyphIcons.For(c.Type);
         if (sprite != null)
         {
             icons.Place(sprite, new Color(1f, 1f, 1f, alpha), at,
-                Fit(sprite, mark * 1.15f));
+                Fit(sprite, symbolSize * 1.15f));
             return;
         }
-        icons.Place(glyphKinds[kind], WithAlpha(tint, alpha), at, mark * 0.85f);
+        icons.Place(glyphKinds[kind], WithAlpha(tint, alpha), at, symbolSize * 0.85f);
     }
 
     /// Circles the server sent with no colour of their own: per their rune colour.
@@ -1511,7 +1510,7 @@ internal sealed class MinimapView
 
     /// <summary>A pointer on the rim, its tip toward the target, with the icon on the way toward the centre.</summary>
     private void PlacePointer(System.Numerics.Vector2 p, float iconSize, float half,
-        UnityEngine.Color rim, out UnityEngine.Vector2 iconAt)
+        UnityEngine.Color color, out UnityEngine.Vector2 iconAt)
     {
         // A 22-unit icon gets a 31.9-wide pointer clamped 16.95 inside the rim. The icon then
         // moves 0.1 × width, about 3.2 units, back against the pointer's angle from the apex.
@@ -1528,11 +1527,11 @@ internal sealed class MinimapView
         }
         var apex = ToUnity(at);
         // The pointer's shape, turned toward the target.
-        icons.Place(pointer, rim, apex, width, angle - 90f);
+        icons.Place(pointer, color, apex, width, angle - 90f);
 
         // The icon stands a tenth of the width back along the pointer's axis.
-        float step = angle * UnityEngine.Mathf.Deg2Rad;
-        var along = new UnityEngine.Vector2(UnityEngine.Mathf.Cos(step), UnityEngine.Mathf.Sin(step));
+        float radians = angle * UnityEngine.Mathf.Deg2Rad;
+        var along = new UnityEngine.Vector2(UnityEngine.Mathf.Cos(radians), UnityEngine.Mathf.Sin(radians));
         const float offset = 0.5f - 0.4f;
         iconAt = apex + along * (-offset * width);
     }
