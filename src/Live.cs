@@ -77,9 +77,8 @@ namespace SpellBrigadeMinimap
             // Walks backwards, so removing an entry leaves the unvisited indices valid.
             for (int i = items.Count - 1; i >= 0; i--)
             {
-                T x;
                 bool dead;
-                try { x = items[i]; dead = x == null; } catch { dead = true; x = null; }
+                try { dead = items[i] == null; } catch { dead = true; }
                 // Removing the address may fail for a destroyed actor, in which case only the list
                 // entry goes.
                 if (dead) { try { known.Remove(items[i].Pointer); } catch { } items.RemoveAt(i); }

@@ -476,7 +476,7 @@ internal sealed class NavMeshMapper
             // are shifted back by crop.X and crop.Y.
             bool[] solid = new bool[size * size];
             int hits = 0;
-            PixelBuffer box = new(crop.Width, crop.Height);
+            PixelBuffer drawn = new(crop.Width, crop.Height);
             for (int cy = 0; cy < crop.Height; cy++)
             for (int cx = 0; cx < crop.Width; cx++)
             {
@@ -484,12 +484,12 @@ internal sealed class NavMeshMapper
                 if (cover[(cy * crop.Width) + cx] >= SolidCoverage)
                 {
                     solid[((crop.Y + cy) * size) + crop.X + cx] = true;
-                    box.SetPixel(cx, cy, Rgba.White);
+                    drawn.SetPixel(cx, cy, Rgba.White);
                     hits++;
                 }
             }
 
-            DebugImages.Save("0b-solid-scenery", box);
+            DebugImages.Save("0b-solid-scenery", drawn);
             Mod.Log.LogInfo($"Solid scenery covers {hits} cells.");
             return solid;
         }
@@ -818,11 +818,11 @@ internal sealed class NavMeshMapper
     {
         // Ground height under the player is preferred; the player's own height is used only where
         // the flood has no ground there.
-        float playerY = _flood!.TryGroundHeight(player.x, player.z, out float ground)
+        float groundY = _flood!.TryGroundHeight(player.x, player.z, out float ground)
             ? ground
             : player.y;
         int size = _flood.Size;
-        _painter!.AddView(view, clipToWorld, playerY, Paintable(view),
+        _painter!.AddView(view, clipToWorld, groundY, Paintable(view),
             (cx, cy) => _classes![((_artCrop.Y + cy) * size) + _artCrop.X + cx] != CellClass.Walkable,
             OccluderHeight);
     }
@@ -1013,7 +1013,7 @@ internal sealed class NavMeshMapper
         // The ray reaches 29 of the 30 units down, so it stops SolidHeight (1 unit) above the
         // ground and never hits the ground itself.
         if (!Physics.Raycast(new Vector3(x, ground + RayStartHeight, z), Vector3.down,
-            out RaycastHit hit, 29f, PhysicsMask, QueryTriggerInteraction.Ignore))
+            out RaycastHit hit, RayStartHeight - SolidHeight, PhysicsMask, QueryTriggerInteraction.Ignore))
         {
             return false;
         }

@@ -3,9 +3,9 @@
  * indicated by the game's pointer, as keys in a DiscoverySet, and sends each new key to teammates
  * as a hex string over a named Netcode message. Tick runs repeatedly: it makes this instance the
  * receive target, registers the handler on the current messaging manager if needed, scans POIs,
- * hunt pieces, zones, glyphs and trinkets, and on the host resends the whole serialized set every
- * ten seconds. Clients send finds to the server. The server merges incoming payloads and relays
- * only those that added keys.
+ * objective pieces, hunt targets, zones, glyphs and trinkets, and on the host resends the whole
+ * serialized set every ten seconds. Clients send finds to the server. The server merges incoming
+ * payloads and relays only those that added keys.
  */
 using System;
 using System.Collections.Generic;
@@ -118,7 +118,7 @@ internal sealed class ObjectiveDiscovery
             Share(nm, p.Key.ToString("x"));
         }
 
-        // Hunt pieces and targets: a found target or barrier is kept.
+        // Objective pieces and hunt targets: a found piece or target is kept.
         foreach (Piece pc in pieces.Pieces) TryFind(pc, pieces, cam, nm);
         foreach (Piece pc in pieces.HuntTargets) TryFind(pc, pieces, cam, nm);
 
@@ -247,7 +247,7 @@ internal sealed class ObjectiveDiscovery
         if (registeredOn == cmm.Pointer) return;
 
         handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
-            (Action<ulong, FastBufferReader>)OnReceived);
+            OnReceived);
         cmm.RegisterNamedMessageHandler(MessageName, handler);
         registeredOn = cmm.Pointer;
     }

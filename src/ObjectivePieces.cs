@@ -298,7 +298,7 @@ internal sealed class ObjectivePieces
         // not the one originally pointed at.
         for (int up = 0; up < 4 && t != null; up++, t = t.parent)
         {
-            if (pieceTransforms.TryGetValue(t.Pointer, out PieceKind kind))
+            if (pieceTransforms.TryGetValue(t.Pointer, out _))
             {
                 if (shown)
                 {
