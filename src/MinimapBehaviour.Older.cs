@@ -24,7 +24,7 @@ public partial class MinimapBehaviour : MonoBehaviour
     private MinimapView view;
     private readonly WorldScanner scanner = new WorldScanner();
     private readonly NavMeshMapper mapper = new NavMeshMapper();
-    private readonly MoreEventsBridge bridge = new MoreEventsBridge();
+    private readonly MoreEventsBridge moreEventsBridge = new MoreEventsBridge();
     private readonly ObjectiveDiscovery discovery = new ObjectiveDiscovery();
     private readonly List<EventMarker> markers = new List<EventMarker>();
 

@@ -58,7 +58,7 @@ public partial class MinimapBehaviour
             if (mapper.Tick(now, settled, player)) view.SetMap(mapper.Map);
         }
 
-        if (cfg.ShowMoreEvents.Value) bridge.Collect(markers);
+        if (cfg.ShowMoreEvents.Value) moreEventsBridge.Collect(markers);
         else markers.Clear();
         if (cfg.ShowTrinkets.Value && cfg.ShowPickups.Value) trinketsBridge.Collect(trinkets);
         else trinkets.Clear();

@@ -39,7 +39,7 @@ public partial class MinimapBehaviour : MonoBehaviour
     private bool hidden;
     private readonly WorldScanner scanner = new();
     private readonly NavMeshMapper mapper = new();
-    private readonly MoreEventsBridge bridge = new();
+    private readonly MoreEventsBridge moreEventsBridge = new();
     private readonly ObjectiveDiscovery discovery = new();
     private readonly List<EventMarker> markers = new();
     private readonly TrinketsBridge trinketsBridge = new();

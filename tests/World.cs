@@ -60,7 +60,7 @@ public sealed class World : IDisposable
                 host!.Load(Path.Combine(AppContext.BaseDirectory, plugin));
         }
         const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-        typeof(MinimapBehaviour).GetField("bridge", flags)!.SetValue(Behaviour, new MoreEventsBridge());
+        typeof(MinimapBehaviour).GetField("moreEventsBridge", flags)!.SetValue(Behaviour, new MoreEventsBridge());
         typeof(MinimapBehaviour).GetField("trinketsBridge", flags)!.SetValue(Behaviour, new TrinketsBridge());
         Level.GiveMods();
         restore.Add(() =>
