@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SpellBrigadeMinimap.Tests;
 
-public class CoreRestTests
+public class MapDrawingTests
 {
     static readonly Rgba Obst = new(1, 0, 0), Walk = new(2, 0, 0), Floor = new(3, 0, 0), Wall = new(4, 0, 0);
     static readonly MapPalette Flat = new(Obst, Walk, Floor, Wall);
